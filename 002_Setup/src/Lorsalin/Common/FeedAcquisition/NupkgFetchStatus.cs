@@ -1,0 +1,9 @@
+namespace Lorsalin.Common.FeedAcquisition;
+
+internal enum NupkgFetchStatus
+{
+    Ok,
+    NotFound,
+    Unreachable,
+    NoCredential,
+}

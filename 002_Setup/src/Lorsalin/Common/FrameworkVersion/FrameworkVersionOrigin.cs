@@ -1,0 +1,9 @@
+namespace Lorsalin.Common.FrameworkVersion;
+
+internal enum FrameworkVersionOrigin
+{
+    Unknown,
+    Assembly,
+    Marker,
+    ActiveFrameworkFile,
+}

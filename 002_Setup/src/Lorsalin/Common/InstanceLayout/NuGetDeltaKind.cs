@@ -1,0 +1,9 @@
+namespace Lorsalin.Common.InstanceLayout;
+
+public enum NuGetDeltaKind
+{
+    Add,
+    Upgrade,
+    Unchanged,
+    Orphan,
+}

@@ -1,0 +1,7 @@
+namespace Lorsalin.Common.InstanceLayout;
+
+public enum NuGetPackageOutcome
+{
+    Installed,
+    StoredWithoutLibraries,
+}

@@ -1,0 +1,9 @@
+namespace Lorsalin.Common.InstanceLayout;
+
+public enum PlacementAction
+{
+    Added,
+    Overwritten,
+    DivertedCollision,
+    Removed,
+}

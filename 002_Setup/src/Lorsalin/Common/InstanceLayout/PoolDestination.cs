@@ -1,0 +1,10 @@
+namespace Lorsalin.Common.InstanceLayout;
+
+public enum PoolDestination
+{
+    Framework,
+    Dlls,
+    NugetsRuntimes,
+    NugetsLibs,
+    HostDirectory,
+}

@@ -1,0 +1,6 @@
+namespace Setup.Core.Input;
+
+public interface IMainInstanceProbe
+{
+    MainProbeResult Probe(string url);
+}

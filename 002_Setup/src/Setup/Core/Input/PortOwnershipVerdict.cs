@@ -1,0 +1,9 @@
+namespace Setup.Core.Input;
+
+public enum PortOwnershipVerdict
+{
+    Free,
+    OwnedByRunningInstall,
+    RecordedByInstall,
+    Foreign,
+}

@@ -1,0 +1,9 @@
+namespace Setup.Core.Install;
+
+public enum FrameworkCategoryKind
+{
+    Framework,
+    ApplicationService,
+    WorkflowService,
+    Web,
+}

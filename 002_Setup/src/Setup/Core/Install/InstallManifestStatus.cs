@@ -1,0 +1,7 @@
+namespace Setup.Core.Install;
+
+public enum InstallManifestStatus
+{
+    Partial,
+    Complete,
+}
