@@ -8,6 +8,9 @@ namespace Lorsalin.Diagnostics.LogHandler;
 /// </summary>
 public sealed class LogHandlerOptions
 {
+    /// <summary>Configuration section the options are bound from.</summary>
+    public const string SectionName = "LogHandler";
+
     /// <summary>Master switch for the entire LogHandler.</summary>
     public bool Enabled { get; set; } = true;
 

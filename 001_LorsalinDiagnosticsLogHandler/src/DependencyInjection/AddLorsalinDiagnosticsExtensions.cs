@@ -54,6 +54,7 @@ public static class AddLorsalinDiagnosticsExtensions
         // Forwarding keeps ILogHandler and LogPipeline one instance. A separate ILogHandler
         // singleton would create a second pipeline.
         services.TryAddSingleton<ILogHandler>(static sp => sp.GetRequiredService<LogPipeline>());
+        services.AddHostedService<LogProxyHostedService>();
         services.AddHostedService<LogBufferDrainHostedService>();
 
         return services;
