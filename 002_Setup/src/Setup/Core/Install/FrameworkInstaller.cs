@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Setup.Core.Errors;
 using Setup.Core.Serialization;
 using Setup.Core.Zip;
@@ -225,7 +226,7 @@ public sealed class FrameworkInstaller
                 // packages it routes, acquired through the feed first; otherwise the payload
                 // is materialised from whatever the archive itself carries.
                 var manifestPath = Path.Combine(unpackDir, "manifest.json");
-                var payloadLayout = FrameworkPayloadMaterializer.ReadPayloadLayout(manifestPath, progress);
+                var payloadLayout = FrameworkPayloadMaterializer.ReadPayloadLayout(manifestPath, msg => progress?.Report(msg));
                 if (payloadLayout is { Entries.Count: > 0 })
                 {
                     var packageDir = Path.Combine(unpackDir, "NuGetPackages");
@@ -242,7 +243,7 @@ public sealed class FrameworkInstaller
                         packageDir,
                         Path.Combine(unpackDir, "Binaries"),
                         payloadLayout,
-                        progress);
+                        msg => progress?.Report(msg));
                 }
                 else
                 {
@@ -250,9 +251,9 @@ public sealed class FrameworkInstaller
                         Path.Combine(unpackDir, "NuGetPackages"),
                         Path.Combine(unpackDir, "Binaries"),
                         payloadLayout,
-                        progress);
+                        msg => progress?.Report(msg));
                 }
-                var binariesDir = InstallLayoutRouter.ResolveBinariesDir(unpackDir);
+                var binariesDir = InstancePoolRouter.ResolveBinariesDir(unpackDir);
 
                 // GUARD RAIL: a non-Framework category whose resolved binaries are the staging
                 // root ITSELF has no payload to deploy.
@@ -340,7 +341,7 @@ public sealed class FrameworkInstaller
             try
             {
                 InstancePoolRouter.WriteLedger(currentRoot, placements,
-                    progress: msg => progress?.Report(msg));
+                    log: msg => progress?.Report(msg));
             }
             catch (Exception ex)
             {
@@ -348,6 +349,7 @@ public sealed class FrameworkInstaller
                 progress?.Report($"[warn] Pool ledger could not be written: {ex.Message}");
             }
 
+            WriteInstanceFrameworkVersion(versionRoot, resolvedVersion);
             File.WriteAllText(Path.Combine(versionRoot, "active-framework.txt"), resolvedVersion);
             File.WriteAllText(
                 Path.Combine(versionRoot, "framework.version"),
@@ -576,7 +578,7 @@ public sealed class FrameworkInstaller
     /// install.
     /// </summary>
     private static IReadOnlyList<FrameworkManifestNuGetPackage> ResolveLayoutPackages(
-        FrameworkPackageManifest manifest, FrameworkManifestPayloadLayout layout)
+        FrameworkPackageManifest manifest, FrameworkPayloadLayout layout)
     {
         var byIdVersion = new Dictionary<string, FrameworkManifestNuGetPackage>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < manifest.Packages.Count; i++)
@@ -657,6 +659,19 @@ public sealed class FrameworkInstaller
     private static bool IsCrossChannelComparable(string fileName) =>
         Lorsalin.Common.InstanceLayout.InstancePoolRouter.IsPlatformOwned(fileName)
         && !fileName.StartsWith("CR_", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Records the installed version as <c>Framework.Version</c> in <c>Version/instance.json</c> (the key
+    /// the hosts and the deployer's Web gate read), keeping every other key of the file.
+    /// </summary>
+    private static void WriteInstanceFrameworkVersion(string versionRoot, string version)
+    {
+        var path = Path.Combine(versionRoot, "instance.json");
+        var root = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))!.AsObject() : new JsonObject();
+        if (root["Framework"] is not JsonObject framework) root["Framework"] = framework = new JsonObject();
+        framework["Version"] = version;
+        File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+    }
 
     private static string? ReadCurrentVersion(string versionRoot)
     {
