@@ -1,5 +1,5 @@
 using System.Globalization;
-using Lorsalin.Diagnostics;
+using Lorsalin.Diagnostics.LogHandler;
 
 namespace Setup.Core.Logging;
 
@@ -61,7 +61,7 @@ public static class Logger
         => level switch
         {
             "ERROR" => LogLevel.Error,
-            "WARN" => LogLevel.Warn,
-            _ => LogLevel.Info,
+            "WARN" => LogLevel.Warning,
+            _ => LogLevel.Information,
         };
 }

@@ -5,9 +5,9 @@
 
 using Setup.Core.Federation;
 using Setup.Core.Install;
-using Setup.Core.Install.StoreAppInstaller;
+using static Setup.Core.Install.StoreAppInstaller;
 using Setup.Core.Session;
-using Setup.Core.Session.SimpleSession;
+using static Setup.Core.Session.SimpleSession;
 using Setup.Core.Webhook;
 using System;
 using System.Text.Json;

@@ -4,7 +4,6 @@ using System.Text.Json.Serialization.Metadata;
 using System.Text.Json.Serialization;
 using System;
 using System.Buffers;
-using System.Text.Json.Serialization.Converters;
 using System.Text.Json.Nodes;
 using System.Collections.Generic;
 using Setup.Core.Install;

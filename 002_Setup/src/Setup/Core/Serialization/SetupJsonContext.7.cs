@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Setup.Core.Federation;
 using Setup.Core.Install;
-using Setup.Core.Install.StoreAppInstaller;
+using static Setup.Core.Install.StoreAppInstaller;
 using Setup.Core.Session;
 using Setup.Core.Webhook;
 

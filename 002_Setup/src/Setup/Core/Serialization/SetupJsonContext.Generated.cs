@@ -3,7 +3,7 @@ using Setup.Core.Install;
 using Setup.Core.Session;
 using Setup.Core.Webhook;
 using Setup.Core.Federation;
-using Setup.Core.Install.StoreAppInstaller;
+using static Setup.Core.Install.StoreAppInstaller;
 
 namespace Setup.Core.Serialization;
 

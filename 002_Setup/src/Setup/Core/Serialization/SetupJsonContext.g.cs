@@ -5,13 +5,12 @@ using System.Reflection;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Converters;
 using System.Text.Json.Serialization.Metadata;
 using Setup.Core.Federation;
 using Setup.Core.Install;
-using Setup.Core.Install.StoreAppInstaller;
+using static Setup.Core.Install.StoreAppInstaller;
 using Setup.Core.Session;
-using Setup.Core.Session.SimpleSession;
+using static Setup.Core.Session.SimpleSession;
 using Setup.Core.Webhook;
 
 namespace Setup.Core.Serialization
