@@ -9,12 +9,12 @@ public class RSAHelper
     public void ValidateLicence(string licenseContent)
     {
         byte[] licenseData = System.Text.Encoding.UTF8.GetBytes(licenseContent);
-        byte[] publicKey = File.ReadAllBytes("public_key.pem");
+        string publicKey = File.ReadAllText("public_key.pem");
         byte[] signature = File.ReadAllBytes("license.sig");
 
         using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
         {
-            rsa.ImportRSAPublicKey(publicKey, out _);
+            rsa.ImportFromPem(publicKey);
 
             if (rsa.VerifyData(licenseData, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 Console.WriteLine("License valid.");

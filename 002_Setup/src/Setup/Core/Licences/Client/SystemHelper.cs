@@ -118,7 +118,8 @@ public class SystemHelper
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
 
-            return output.Split('\n').Skip(1).FirstOrDefault()?.Trim() ?? "UNKNOWN";
+            // Only wmic prints a header line above the value.
+            return output.Split('\n').Skip(command.StartsWith("wmic ", StringComparison.Ordinal) ? 1 : 0).FirstOrDefault()?.Trim() ?? "UNKNOWN";
         }
         catch
         {
