@@ -195,6 +195,9 @@ public sealed class ConsoleSinkOptions
 public sealed class DbSinkOptions
 {
     public bool Enabled { get; set; } = false;
+
+    /// <summary>PostgreSQL connection string (Npgsql form).</summary>
+    public string? ConnectionString { get; set; }
 }
 
 public sealed class ObservabilitySinkOptions

@@ -47,7 +47,7 @@ public sealed class FileSink : ILogSink
     // Matches the exact rolled names this sink emits for the configured suffix:
     // <prefix>YYYY-MM-DD.log or, with a suffix, <prefix>YYYY-MM-DD-<suffix>.log.
     private static readonly Regex _ownedLogFileName = new(
-        @"^(?:\d{4}-\d{2}-\d{2}|"
+        @"^app-(\d{4}-\d{2}-\d{2}|"
         + CurrentDateSentinel
         + @")(?:[-.][A-Za-z0-9_.-]+)?\.log$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
