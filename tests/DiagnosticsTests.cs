@@ -54,6 +54,7 @@ public sealed class LogProxyHost : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        Directory.Delete(LogDir, true);
     }
 }
 

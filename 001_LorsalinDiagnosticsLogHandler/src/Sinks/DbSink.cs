@@ -22,7 +22,7 @@ public sealed class DbSink : ILogSink
     private bool _schemaReady;
 
     /// <summary>The table the sink writes to (PostgreSQL); created on the first write.</summary>
-    public const string Schema = """
+    private const string Schema = """
         CREATE TABLE IF NOT EXISTS log_records (
             id            bigserial PRIMARY KEY,
             timestamp_utc timestamptz NOT NULL,
