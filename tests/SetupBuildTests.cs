@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 using Lorsalin.Diagnostics.LogHandler;
-using Microsoft.Extensions.Options;
 using Setup.Core.Install;
 using Setup.Core.Licences.Client;
 using Setup.Core.Serialization;
@@ -70,36 +69,14 @@ public class SetupJsonTests
     }
 }
 
+/// <summary>The Setup logger through the run's one host (<see cref="LogProxyHost"/>), whose pipeline LogProxy holds.</summary>
 [Collection("LogProxy")]
-public class SetupLoggerTests
+public class SetupLoggerTests(LogProxyHost host)
 {
-    private sealed class Monitor(LogHandlerOptions value) : IOptionsMonitor<LogHandlerOptions>
-    {
-        public LogHandlerOptions CurrentValue => value;
-        public LogHandlerOptions Get(string? name) => value;
-        public IDisposable? OnChange(Action<LogHandlerOptions, string?> listener) => null;
-    }
-
-    private sealed class Capture : ILogSink
-    {
-        public readonly List<LogRecord> Records = [];
-        public string Name => "capture";
-        public bool IsEnabled => true;
-        public Task WriteAsync(IReadOnlyList<LogRecord> batch, CancellationToken cancellationToken = default)
-        {
-            lock (Records) Records.AddRange(batch);
-            return Task.CompletedTask;
-        }
-        public void Flush() { }
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
     [Fact]
     public void Logger_writes_the_daily_file_and_reaches_the_registered_pipeline()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var sink = new Capture();
-        LogProxy.Register(new LogPipeline(new Monitor(new LogHandlerOptions()), [sink]));
         Setup.Core.Logging.Logger.Initialize(dir);
 
         var tag = Guid.NewGuid().ToString("N");
@@ -110,8 +87,7 @@ public class SetupLoggerTests
         var file = Path.Combine(dir, "logs", $"setup-{DateTime.UtcNow:yyyyMMdd}.log");
         Assert.Equal(file, Setup.Core.Logging.Logger.LogFilePath);
         Assert.Contains($"[WARN] warn {tag}", File.ReadAllText(file));
-        List<LogRecord> mine;
-        lock (sink.Records) mine = sink.Records.Where(r => r.Message!.EndsWith(tag)).ToList();
+        var mine = host.Memory.Records.Where(r => r.Message?.EndsWith(tag) == true);
         Assert.Equal([("Setup", LogLevel.Information), ("Setup", LogLevel.Warning)], mine.Select(r => (r.Category, r.Level)));
     }
 }
