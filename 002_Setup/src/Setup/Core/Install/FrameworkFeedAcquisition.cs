@@ -47,6 +47,7 @@ internal static class FrameworkFeedAcquisition
             }
 
             var details = new List<string>();
+            var fetched = false;
             foreach (var (url, key) in feeds)
             {
                 NupkgFetchResult result;
@@ -60,14 +61,14 @@ internal static class FrameworkFeedAcquisition
                 }
                 if (result.Status == NupkgFetchStatus.Ok)
                 {
+                    fetched = true;
                     progress?.Report($"Fetched {package.Id} {package.Version} from {url}");
-                    details.Clear();
                     break;
                 }
                 details.Add($"{result.Status}: {result.Detail}");
             }
 
-            if (feeds.Count == 0 || details.Count > 0)
+            if (!fetched)
             {
                 throw new InstallationAbortedException(SetupErrorCode.ManifestInvalid,
                     $"Package '{package.Id}' {package.Version} is not in the framework archive and could not be fetched: "
