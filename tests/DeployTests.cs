@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
 using System.Text.Json.Nodes;
 using Lorsalin.Stubs;
 using Setup.Core.Errors;
@@ -15,6 +16,7 @@ namespace Lorsalin.Tests;
 /// Store stand-in: stubs/systemctl first on PATH, Debian's nginx. Each test uses its own instance name and removes
 /// the unit files, nginx site and service user it caused.
 /// </summary>
+[UnsupportedOSPlatform("windows")]
 public sealed class DeployTests : IDisposable
 {
     private const string ServiceUser = "lrsdeploytest";

@@ -1,3 +1,4 @@
+using System.Runtime.Versioning;
 using System.Text;
 using System.Xml.Linq;
 
@@ -7,6 +8,7 @@ namespace Setup.Platform.Mac;
 /// The launchd side of <see cref="ServiceRegistrar"/>: a system daemon plist per host, (re)loaded with
 /// <c>launchctl bootout</c>/<c>bootstrap</c>. RunAtLoad and KeepAlive follow AutoStart.
 /// </summary>
+[SupportedOSPlatform("macos")]
 internal static class LaunchdJob
 {
     public static void Install(ServiceRegistrar.ServiceSpec spec, IProgress<string>? progress)
