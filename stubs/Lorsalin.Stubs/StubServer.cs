@@ -201,7 +201,10 @@ public sealed class StubServer : IAsyncDisposable
             if (body is not JsonObject) errors.Add("The body is not a JSON object.");
             var fingerprint = Text(body, "NodeFingerprint");
             if (string.IsNullOrWhiteSpace(fingerprint)) errors.Add("NodeFingerprint is required.");
-            if (string.IsNullOrWhiteSpace(Text(body, "BaseUrl"))) errors.Add("BaseUrl is required.");
+            var baseUrl = Text(body, "BaseUrl");
+            if (string.IsNullOrWhiteSpace(baseUrl)) errors.Add("BaseUrl is required.");
+            else if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var callback) || callback.Scheme is not ("http" or "https"))
+                errors.Add($"BaseUrl '{baseUrl}' is not an absolute http(s) URL MAIN can call back on.");
             if (errors.Count > 0) return Results.Json(new { Status = false, Errors = errors }, JsonOut);
             var nodeId = _nodes.GetOrAdd(fingerprint!, _ => Guid.NewGuid().ToString());
             return Results.Json(new { Status = true, Data = new { NodeId = nodeId, Status = "Pending" } }, JsonOut);
