@@ -111,6 +111,8 @@ public sealed class LogProxyPathTests(LogProxyHost host)
     }
 }
 
+/// <summary>Tests that swap <see cref="Console.Out"/> run one at a time.</summary>
+[Collection("Console")]
 public sealed class PipelineTests
 {
     /// <summary>A pipeline as AddLorsalinDiagnostics builds it, file sink off, with a memory sink; settings are "Key=Value" under LogHandler.</summary>

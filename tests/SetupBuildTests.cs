@@ -92,6 +92,7 @@ public class SetupLoggerTests(LogProxyHost host)
     }
 }
 
+[Collection("Console")]
 public class LicenceClientTests
 {
     [Fact]
