@@ -262,6 +262,7 @@ public sealed class Downloader
             // ToHexString output.
             if (!actualHex.Equals(expectedSha256Hex, StringComparison.OrdinalIgnoreCase))
             {
+                File.Delete(partPath);
                 throw new PayloadCorruptException(
                     fileName ?? Path.GetFileName(destinationPath),
                     expectedSha256Hex.ToUpperInvariant(),
