@@ -14,17 +14,20 @@ public sealed class InstallInputTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private static (bool Ok, InstallationOptions Options, List<string> Codes) Silent(params string[] args)
+    /// <summary>Options as the program fills them from the flags: a stated install dir, MAIN unless a MAIN url is given.</summary>
+    private InstallationOptions Flags(string? dir = null, string? name = null, string? mainUrl = null) =>
+        new() { InstallDir = dir ?? _dir, InstallDirExplicit = true, InstanceName = name, MainInstanceUrl = mainUrl, IsMainInstance = mainUrl is null };
+
+    private static (bool Ok, InstallationOptions Options, List<string> Codes) Silent(InstallationOptions options)
     {
-        var options = InstallationOptions.FromArgs(args, out var preset);
-        bool ok = InstallInputResolver.Resolve(options, new SilentInstallInputSource(), out var errors, null, preset);
+        bool ok = InstallInputResolver.Resolve(options, new SilentInstallInputSource(), out var errors);
         return (ok, options, errors.Select(e => e.Code).ToList());
     }
 
     [Fact]
     public void SilentMain_ResolvesDefaultNameEnvironmentAndPorts()
     {
-        var r = Silent("--main", "--install-dir", _dir);
+        var r = Silent(Flags());
         Assert.True(r.Ok, string.Join(",", r.Codes));
         Assert.Equal(("Default", "Production"), (r.Options.InstanceName, r.Options.Environment));
         Assert.Equal((5005, 56568, 5006, 80), (r.Options.AppPort, r.Options.MgmtPort, r.Options.WorkflowPort, r.Options.WebPort));
@@ -33,47 +36,56 @@ public sealed class InstallInputTests : IDisposable
     [Fact]
     public void SilentRefusals_AreReportedTogether()
     {
-        Assert.Equal(["INSTANCE_NAME_REQUIRED", "MAIN_URL_REQUIRED"], Silent("--install-dir", _dir).Codes);
+        var secondary = Flags();
+        secondary.IsMainInstance = false;
+        Assert.Equal(["INSTANCE_NAME_REQUIRED", "MAIN_URL_REQUIRED"], Silent(secondary).Codes);
         File.WriteAllText(Path.Combine(_dir, "file"), "");
         var underFile = Path.Combine(_dir, "file", "sub");    // a path below a regular file fails even for root
-        Assert.Equal(["INSTALL_DIR_NOT_WRITABLE"], Silent("--main", "--install-dir", underFile).Codes);
+        Assert.Equal(["INSTALL_DIR_NOT_WRITABLE"], Silent(Flags(underFile)).Codes);
     }
 
     [Fact]
     public void InstanceName_IsNormalised_OrRefusedWithoutLettersOrDigits()
     {
-        Assert.Equal("MySite", Silent("--main", "--install-dir", _dir, "--instance-name", "My Site!").Options.InstanceName);
-        Assert.Equal(["INSTANCE_NAME_INVALID"], Silent("--main", "--install-dir", _dir, "--instance-name", "!!!").Codes);
+        Assert.Equal("MySite", Silent(Flags(name: "My Site!")).Options.InstanceName);
+        Assert.Equal(["INSTANCE_NAME_INVALID"], Silent(Flags(name: "!!!")).Codes);
     }
 
-    [Theory]
-    [InlineData("--app-port", "70000", "INVALID_PORT")]
-    [InlineData("--web-port", "x", "INVALID_PORT")]
-    [InlineData("--workflow-port", "5005", "PORT_DUPLICATE")]
-    public void PortRules(string flag, string value, string code) =>
-        Assert.Equal([code], Silent("--main", "--install-dir", _dir, flag, value).Codes);
+    [Fact]
+    public void PortRules()
+    {
+        var outOfRange = Flags();
+        outOfRange.AppPort = 70000;
+        Assert.Equal(["INVALID_PORT"], Silent(outOfRange).Codes);
+        var duplicate = Flags();
+        duplicate.WorkflowPort = duplicate.AppPort;
+        Assert.Equal(["PORT_DUPLICATE"], Silent(duplicate).Codes);
+    }
 
     [Fact]
     public void TakenPort_IsInUse_UnlessAnInstallOfTheSameNameIsThere()
     {
         using var held = new TcpListener(IPAddress.Loopback, 0);
         held.Start();
-        string port = ((IPEndPoint)held.LocalEndpoint).Port.ToString();
-        Assert.Equal(["PORT_IN_USE"], Silent("--main", "--install-dir", _dir, "--app-port", port).Codes);
+        var taken = Flags();
+        taken.AppPort = ((IPEndPoint)held.LocalEndpoint).Port;
+        Assert.Equal(["PORT_IN_USE"], Silent(taken).Codes);
 
         var version = Directory.CreateDirectory(Path.Combine(_dir, "Apps", "Instance", "Default", "Version")).FullName;
         File.WriteAllText(Path.Combine(version, "active-framework.txt"), "1.0.0");
-        Assert.True(Silent("--main", "--install-dir", _dir, "--app-port", port).Ok);
+        taken.InstanceName = null;
+        Assert.True(Silent(taken).Ok);
     }
 
     [Fact]
     public void Console_RetriesABadEnvironmentAnswer_AndTakesTwoAsTest()
     {
-        var options = InstallationOptions.FromArgs(["--install-dir", _dir], out var preset);
+        var options = Flags();
+        options.IsMainInstance = false;
         var output = new StringWriter();
         var source = new ConsoleInstallInputSource(new StringReader("y\nqa\n2\n"), output);   // then end of input: defaults
 
-        Assert.True(InstallInputResolver.Resolve(options, source, out _, null, preset));
+        Assert.True(InstallInputResolver.Resolve(options, source, out _));
         Assert.Equal((true, "Test", "Default"), (options.IsMainInstance, options.Environment, options.InstanceName));
         Assert.Equal(2, output.ToString().Split("Installation type").Length - 1);
     }
@@ -84,7 +96,7 @@ public sealed class InstallInputTests : IDisposable
 
     private List<string> Secondary(string mainUrl, out InstallationOptions options)
     {
-        var r = Silent("--install-dir", _dir, "--instance-name", "Node1", "--main-url", mainUrl);
+        var r = Silent(Flags(name: "Node1", mainUrl: mainUrl));
         options = r.Options;
         return r.Codes;
     }

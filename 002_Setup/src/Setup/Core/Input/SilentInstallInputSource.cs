@@ -1,8 +1,8 @@
 namespace Setup.Core.Input;
 
 /// <summary>
-/// Headless source: nobody to ask. Every value comes from the flags, parsed into the options
-/// beforehand (<see cref="InstallationOptions.FromArgs"/>); what they leave out takes its default
+/// Headless source: nobody to ask. Every value comes from the flags, set on the options
+/// beforehand by the program; what they leave out takes its default
 /// or is reported missing.
 /// </summary>
 public sealed class SilentInstallInputSource : IInstallInputSource
