@@ -17,6 +17,7 @@ namespace Lorsalin.Tests;
 /// the unit files, nginx site and service user it caused.
 /// </summary>
 [UnsupportedOSPlatform("windows")]
+[Collection("SystemServices")]
 public sealed class DeployTests : IDisposable
 {
     private const string ServiceUser = "lrsdeploytest";

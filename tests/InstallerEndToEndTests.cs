@@ -10,6 +10,7 @@ namespace Lorsalin.Tests;
 /// stubs/ first on PATH, against the stand-in (stubs/content) started here. Each test removes the units and user it caused.
 /// </summary>
 [UnsupportedOSPlatform("windows")]
+[Collection("SystemServices")]
 public sealed class InstallerEndToEndTests : IAsyncLifetime
 {
     private const string ServiceUser = "lrse2etest";
