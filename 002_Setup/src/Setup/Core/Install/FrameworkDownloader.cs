@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Setup.Core.Errors;
 using Setup.Core.Net;
 using Setup.Core.Serialization;
 
@@ -46,15 +45,7 @@ internal sealed class FrameworkDownloader(HttpClient http, string bearerToken)
 
             // Named by content, so a resumed .part always belongs to the same release bytes.
             var zipPath = Path.Combine(tempRoot, $"{category}-{dto.Sha256.ToLowerInvariant()[..Math.Min(16, dto.Sha256.Length)]}.zip");
-            try
-            {
-                await downloader.DownloadAndVerifyAsync(new Uri(baseUri, dto.DownloadUrl), zipPath, dto.Sha256, $"{category}.zip", ct).ConfigureAwait(false);
-            }
-            catch (PayloadCorruptException)
-            {
-                File.Delete(zipPath + ".part");
-                throw;
-            }
+            await downloader.DownloadAndVerifyAsync(new Uri(baseUri, dto.DownloadUrl), zipPath, dto.Sha256, $"{category}.zip", ct).ConfigureAwait(false);
             if (dto.SizeBytes > 0 && new FileInfo(zipPath).Length != dto.SizeBytes)
             {
                 throw new InvalidOperationException($"The {category} framework package is {new FileInfo(zipPath).Length} bytes, the Store announced {dto.SizeBytes}.");
