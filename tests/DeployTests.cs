@@ -77,6 +77,9 @@ public sealed class DeployTests : IDisposable
         var app = Config(options, "Application Service");
         Assert.Equal("http://127.0.0.1:45101", (string?)app["Kestrel"]!["Endpoints"]!["Http"]!["Url"]);
         Assert.Equal(45102, (int?)app["Settings"]!["Mode"]!["Management"]!["UIPort"]);
+        // Keys the package ships and the install gives no value for stay as shipped.
+        Assert.Equal("shipped-key", (string?)app["Update"]!["StorePublicKeyBase64"]);
+        Assert.Equal("shipped-pem", (string?)app["Licensing"]!["PublicKeyPem"]);
         var workflow = Config(options, "Workflow Service");
         Assert.Equal("http://127.0.0.1:45103", (string?)workflow["Kestrel"]!["Endpoints"]!["Http"]!["Url"]);
         Assert.Equal("http://127.0.0.1:45101", (string?)workflow["Settings"]!["ApplicationServiceUrl"]);
@@ -182,6 +185,8 @@ public sealed class DeployTests : IDisposable
             Write(Path.Combine(content, "framework", kind, "Binaries", host + ".dll"));
             Write(Path.Combine(content, "framework", kind, "Binaries", host), kind == "Web" ? UnixFileMode.UserExecute : 0);
         }
+        Write(Path.Combine(content, "framework", "ApplicationService", "Binaries", "appsettings.json"),
+            text: """{"Update":{"StorePublicKeyBase64":"shipped-key"},"Licensing":{"PublicKeyPem":"shipped-pem"}}""");
 
         await using var store = await StubServer.StartAsync(content);
         using var http = new HttpClient();

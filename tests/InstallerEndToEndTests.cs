@@ -56,7 +56,7 @@ public sealed class InstallerEndToEndTests : IAsyncLifetime
     [Fact]
     public async Task SecondaryInstall_RegistersWithTheMainAndShowsItsNodeId()
     {
-        var (exit, output) = await Setup("--main-url", _stub.BaseUrl);
+        var (exit, output) = await Setup("--main-url", _stub.BaseUrl, "--Federation:NodeBaseUrl=http://127.0.0.1:56568");
 
         Assert.True(exit == 0, output);
         Assert.Matches($"registered with MAIN {_stub.BaseUrl}: NodeId=[0-9a-f-]{{36}} Status=Pending", output);

@@ -21,21 +21,37 @@ public static class Program
     /// <summary>The flags the code names, mapped onto the settings they set.</summary>
     private static readonly Dictionary<string, string> Flags = new()
     {
-        ["--install-dir"] = "InstallDir", ["--instance-name"] = "InstanceName", ["--main-url"] = "Federation:MainUrl",
-        ["--db-connection"] = "DbConnection", ["--service-user"] = "Deploy:ServiceUser",
-        ["--web-server"] = "Deploy:WebServer", ["--web-port"] = "Deploy:WebPort", ["--iis"] = "Deploy:Iis",
+        ["--install-dir"] = "InstallDir",
+        ["--instance-name"] = "InstanceName",
+        ["--main-url"] = "Federation:MainUrl",
+        ["--db-connection"] = "DbConnection",
+        ["--service-user"] = "Deploy:ServiceUser",
+        ["--web-server"] = "Deploy:WebServer",
+        ["--web-port"] = "Deploy:WebPort",
+        ["--iis"] = "Deploy:Iis",
     };
 
     public static async Task<int> Main(string[] args)
     {
         var config = new ConfigurationManager();
-        config.AddJsonFile("appsettings.json").AddCommandLine(args.Select(a => a == "--iis" ? "--iis=true" : a).ToArray(), Flags);
+        config.AddJsonFile("appsettings.json");
+        config.AddCommandLine(args.Select(a => a == "--iis" ? "--iis=true" : a).ToArray(), Flags);
         Logger.Initialize();
         await using var services = new ServiceCollection().AddLorsalinDiagnostics(config).BuildServiceProvider();
         Bootstrapper.RegisterToProxy(services);
-        try { return await RunAsync(config); }
-        catch (Exception ex) { Logger.Error(ex.Message); return 1; }
-        finally { LogProxy.Flush(); }
+        try
+        {
+            return await RunAsync(config);
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex.Message);
+            return 1;
+        }
+        finally
+        {
+            LogProxy.Flush();
+        }
     }
 
     private static async Task<int> RunAsync(IConfiguration config)
@@ -46,8 +62,10 @@ public static class Program
 
         var options = new InstallationOptions
         {
-            InstallDir = Setting("InstallDir"), InstallDirExplicit = Setting("InstallDir") is not null,
-            InstanceName = Setting("InstanceName"), MainInstanceUrl = Setting("Federation:MainUrl"),
+            InstallDir = Setting("InstallDir"),
+            InstallDirExplicit = Setting("InstallDir") is not null,
+            InstanceName = Setting("InstanceName"),
+            MainInstanceUrl = Setting("Federation:MainUrl"),
             IsMainInstance = Setting("Federation:MainUrl") is null,
             WebPort = config.GetValue("Deploy:WebPort", PortPlanner.DefaultWebPort),
         };
@@ -57,15 +75,22 @@ public static class Program
             foreach (var error in errors) Logger.Error($"{error.Code}: {error.Message}");
             return 1;
         }
-        string installDir = options.InstallDir!, instance = options.InstanceName!, storeUrl = config["Store:BaseUrl"] ?? "";
+        string installDir = options.InstallDir!;
+        string instance = options.InstanceName!;
+        string storeUrl = config["Store:BaseUrl"] ?? "";
 
         using var http = new HttpClient();
         var framework = await new FrameworkInstaller(http, null, Setting("Store:InstanceToken") ?? "").RunAsync(new FrameworkInstallOptions
         {
-            InstallPath = installDir, InstanceName = instance, InstallCategories = Enum.GetValues<FrameworkCategoryKind>(),
-            StoreBaseUrl = storeUrl, StoreApiPath = config["Store:ApiPath"] ?? "/api/framework/release",
-            StorePublicKeyBase64 = Setting("Store:PublicKeyBase64"), FeedBaseUrl = Setting("Feed:BaseUrl"),
-            AnonymousFeedBaseUrl = Setting("Feed:AnonymousBaseUrl"), FeedApiKey = Setting("Feed:ApiKey"),
+            InstallPath = installDir,
+            InstanceName = instance,
+            InstallCategories = Enum.GetValues<FrameworkCategoryKind>(),
+            StoreBaseUrl = storeUrl,
+            StoreApiPath = config["Store:ApiPath"] ?? "/api/framework/release",
+            StorePublicKeyBase64 = Setting("Store:PublicKeyBase64"),
+            FeedBaseUrl = Setting("Feed:BaseUrl"),
+            AnonymousFeedBaseUrl = Setting("Feed:AnonymousBaseUrl"),
+            FeedApiKey = Setting("Feed:ApiKey"),
         }, log, ct);
 
         await new InstanceProvisioner().ProvisionAsync(installDir, instance, "localhost", config["Seed:Root"] ?? "", log, ct,
@@ -74,13 +99,21 @@ public static class Program
         var fingerprint = options.IsMainInstance ? null : SystemHelper.GenerateHardwareID();
         var deploy = new FrameworkDeployOptions
         {
-            InstallPath = installDir, InstanceName = instance, IsMainInstance = options.IsMainInstance,
-            Environment = options.Environment!, AppPort = options.AppPort, MgmtPort = options.MgmtPort,
-            WorkflowPort = options.WorkflowPort, WebPortalHttpPort = options.WebPort,
+            InstallPath = installDir,
+            InstanceName = instance,
+            IsMainInstance = options.IsMainInstance,
+            Environment = options.Environment!,
+            AppPort = options.AppPort,
+            MgmtPort = options.MgmtPort,
+            WorkflowPort = options.WorkflowPort,
+            WebPortalHttpPort = options.WebPort,
             IsWebServerNone = string.Equals(config["Deploy:WebServer"], "none", StringComparison.OrdinalIgnoreCase),
-            EnableIis = config.GetValue<bool>("Deploy:Iis"), UpdateServicePortStart = config.GetValue<int?>("Deploy:UpdateServicePortStart"),
-            UpdateStoreBaseUrl = storeUrl, UpdateStorePublicKeyBase64 = Setting("Store:PublicKeyBase64"),
-            FederationMainServiceUrl = options.MainInstanceUrl, FederationNodeFingerprint = fingerprint,
+            EnableIis = config.GetValue<bool>("Deploy:Iis"),
+            UpdateServicePortStart = config.GetValue<int?>("Deploy:UpdateServicePortStart"),
+            UpdateStoreBaseUrl = storeUrl,
+            UpdateStorePublicKeyBase64 = Setting("Store:PublicKeyBase64"),
+            FederationMainServiceUrl = options.MainInstanceUrl,
+            FederationNodeFingerprint = fingerprint,
         };
         if (config["Deploy:ServiceUser"] is { } user) deploy.ServiceUser = user;
         var deployed = await new FrameworkDeployer().DeployAsync(deploy, framework.ExtractedRoots, log, ct);
@@ -98,14 +131,20 @@ public static class Program
 
         if (!options.IsMainInstance)
         {
-            var registered = await new FederationRegisterClient().RegisterAsync(options.MainInstanceUrl!,
-                new FederationRegisterRequest { NodeFingerprint = fingerprint!, BaseUrl = config["Federation:NodeBaseUrl"] ?? "" }, log, ct);
+            // The address MAIN calls back on: this machine's LAN IPv4 and the planned management port, unless set.
+            var localIp = FederationRegisterClient.ResolveLocalIPv4();
+            var request = new FederationRegisterRequest
+            {
+                NodeFingerprint = fingerprint!,
+                BaseUrl = Setting("Federation:NodeBaseUrl") ?? (localIp.Length == 0 ? "" : $"http://{localIp}:{options.MgmtPort}"),
+            };
+            var registered = await new FederationRegisterClient().RegisterAsync(options.MainInstanceUrl!, request, log, ct);
             if (!registered.Ok)
             {
                 Logger.Error($"{registered.FailureCode}: {registered.FailureDetail}");
                 return 1;
             }
-            Logger.Info($"[federation] registered with MAIN {options.MainInstanceUrl}: NodeId={registered.NodeId} Status={registered.Status}");
+            Logger.Info($"[federation] registered with MAIN {options.MainInstanceUrl}: NodeId={registered.NodeId} Status={registered.Status} BaseUrl={request.BaseUrl}");
         }
 
         if (Setting("Store:InstanceToken") is { } token)

@@ -78,11 +78,11 @@ public sealed class InstanceConfigGenerator
             federation["HeartbeatSeconds"] = federationHeartbeatSeconds;
         }
 
-        // The Store that serves updates also issues the licences.
-        SetOrOmit(root, "Update", "StoreBaseUrl", updateStoreBaseUrl);
-        SetOrOmit(root, "Update", "StorePublicKeyBase64", updateStorePublicKeyBase64);
-        SetOrOmit(root, "Licensing", "Issuer", updateStoreBaseUrl);
-        SetOrOmit(root, "Licensing", "PublicKeyPem", licensingPublicKeyPem);
+        // The Store that serves updates also issues the licences; without a value the shipped key stays.
+        SetIfGiven(root, "Update", "StoreBaseUrl", updateStoreBaseUrl);
+        SetIfGiven(root, "Update", "StorePublicKeyBase64", updateStorePublicKeyBase64);
+        SetIfGiven(root, "Licensing", "Issuer", updateStoreBaseUrl);
+        SetIfGiven(root, "Licensing", "PublicKeyPem", licensingPublicKeyPem);
         Save(path, root);
     }
 
@@ -164,13 +164,17 @@ public sealed class InstanceConfigGenerator
     /// <summary>Writes the key when a value is given, drops it otherwise (the block appears only with a value).</summary>
     private static void SetOrOmit(JsonObject root, string block, string key, string? value)
     {
-        if (!string.IsNullOrWhiteSpace(value))
-        {
-            Section(root, block)[key] = value.Trim();
-        }
-        else if (root[block] is JsonObject section)
+        if (!SetIfGiven(root, block, key, value) && root[block] is JsonObject section)
         {
             section.Remove(key);
         }
+    }
+
+    /// <summary>Writes the key when a value is given; otherwise the key stays as it was. True when written.</summary>
+    private static bool SetIfGiven(JsonObject root, string block, string key, string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value)) return false;
+        Section(root, block)[key] = value.Trim();
+        return true;
     }
 }
