@@ -132,11 +132,16 @@ public static class Program
         if (!options.IsMainInstance)
         {
             // The address MAIN calls back on: this machine's LAN IPv4 and the planned management port, unless set.
-            var localIp = FederationRegisterClient.ResolveLocalIPv4();
+            var baseUrl = Setting("Federation:NodeBaseUrl");
+            if (baseUrl is null)
+            {
+                var localIp = FederationRegisterClient.ResolveLocalIPv4();
+                baseUrl = localIp.Length == 0 ? "" : $"http://{localIp}:{options.MgmtPort}";
+            }
             var request = new FederationRegisterRequest
             {
                 NodeFingerprint = fingerprint!,
-                BaseUrl = Setting("Federation:NodeBaseUrl") ?? (localIp.Length == 0 ? "" : $"http://{localIp}:{options.MgmtPort}"),
+                BaseUrl = baseUrl,
             };
             var registered = await new FederationRegisterClient().RegisterAsync(options.MainInstanceUrl!, request, log, ct);
             if (!registered.Ok)

@@ -136,43 +136,16 @@ internal partial class SetupJsonContext : JsonSerializerContext, IJsonTypeInfoRe
 
     private static JsonPropertyInfo[] InstanceRegistrationPayloadPropInit(JsonSerializerOptions options) => [];
 
-    private void FrameworkManifestBuildMetadataSerializeHandler(Utf8JsonWriter writer, FrameworkManifestBuildMetadata? value)
-    {
-        if (value == null)
-        {
-            writer.WriteNullValue();
-            return;
-        }
+    private void FrameworkManifestBuildMetadataSerializeHandler(Utf8JsonWriter writer, FrameworkManifestBuildMetadata? value) => WriteMemberless(writer, value);
 
-        writer.WriteStartObject();
-        writer.WriteEndObject();
-    }
+    private void FrameworkManifestCompatibilitySerializeHandler(Utf8JsonWriter writer, FrameworkManifestCompatibility? value) => WriteMemberless(writer, value);
 
-    private void FrameworkManifestCompatibilitySerializeHandler(Utf8JsonWriter writer, FrameworkManifestCompatibility? value)
-    {
-        if (value == null)
-        {
-            writer.WriteNullValue();
-            return;
-        }
+    private void FrameworkManifestChecksumSerializeHandler(Utf8JsonWriter writer, FrameworkManifestChecksum? value) => WriteMemberless(writer, value);
 
-        writer.WriteStartObject();
-        writer.WriteEndObject();
-    }
+    private void InstanceRegistrationPayloadSerializeHandler(Utf8JsonWriter writer, InstanceRegistrationPayload? value) => WriteMemberless(writer, value);
 
-    private void FrameworkManifestChecksumSerializeHandler(Utf8JsonWriter writer, FrameworkManifestChecksum? value)
-    {
-        if (value == null)
-        {
-            writer.WriteNullValue();
-            return;
-        }
-
-        writer.WriteStartObject();
-        writer.WriteEndObject();
-    }
-
-    private void InstanceRegistrationPayloadSerializeHandler(Utf8JsonWriter writer, InstanceRegistrationPayload? value)
+    /// <summary>A type without members: null, or an empty object.</summary>
+    private static void WriteMemberless(Utf8JsonWriter writer, object? value)
     {
         if (value == null)
         {
