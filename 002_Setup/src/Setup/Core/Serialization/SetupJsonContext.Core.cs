@@ -83,12 +83,7 @@ internal partial class SetupJsonContext : JsonSerializerContext, IJsonTypeInfoRe
 
     private static JsonPropertyInfo[] FrameworkPackageManifestPropInit(JsonSerializerOptions options)
     {
-        JsonPropertyInfo P<T>(string name, Func<FrameworkPackageManifest, T> get, Action<FrameworkPackageManifest, T> set) =>
-            JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<T>
-            {
-                IsProperty = true, IsPublic = true, DeclaringType = typeof(FrameworkPackageManifest), PropertyName = name,
-                Getter = o => get((FrameworkPackageManifest)o), Setter = (o, v) => set((FrameworkPackageManifest)o, v!),
-            });
+        JsonPropertyInfo P<T>(string name, Func<FrameworkPackageManifest, T> get, Action<FrameworkPackageManifest, T> set) => Property(options, name, get, set);
 
         return
         [
@@ -114,12 +109,7 @@ internal partial class SetupJsonContext : JsonSerializerContext, IJsonTypeInfoRe
 
     private static JsonPropertyInfo[] FrameworkReleaseDtoPropInit(JsonSerializerOptions options)
     {
-        JsonPropertyInfo P<T>(string name, Func<FrameworkReleaseDto, T> get, Action<FrameworkReleaseDto, T> set) =>
-            JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<T>
-            {
-                IsProperty = true, IsPublic = true, DeclaringType = typeof(FrameworkReleaseDto), PropertyName = name,
-                Getter = o => get((FrameworkReleaseDto)o), Setter = (o, v) => set((FrameworkReleaseDto)o, v!),
-            });
+        JsonPropertyInfo P<T>(string name, Func<FrameworkReleaseDto, T> get, Action<FrameworkReleaseDto, T> set) => Property(options, name, get, set);
 
         return
         [
@@ -130,6 +120,18 @@ internal partial class SetupJsonContext : JsonSerializerContext, IJsonTypeInfoRe
             P("SizeBytes", d => d.SizeBytes, (d, v) => d.SizeBytes = v),
         ];
     }
+
+    /// <summary>One public read-write property of <typeparamref name="TOwner"/>, read and written through its accessors.</summary>
+    private static JsonPropertyInfo Property<TOwner, T>(JsonSerializerOptions options, string name, Func<TOwner, T> get, Action<TOwner, T> set) =>
+        JsonMetadataServices.CreatePropertyInfo(options, new JsonPropertyInfoValues<T>
+        {
+            IsProperty = true,
+            IsPublic = true,
+            DeclaringType = typeof(TOwner),
+            PropertyName = name,
+            Getter = o => get((TOwner)o),
+            Setter = (o, v) => set((TOwner)o, v!),
+        });
 
     // Neither type declares members yet, so their metadata and handlers carry none.
     private static JsonPropertyInfo[] FrameworkManifestBuildMetadataPropInit(JsonSerializerOptions options) => [];
