@@ -1,13 +1,13 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Text.Json.Nodes;
 using Lorsalin.Stubs;
 using Setup.Core.Errors;
 using Setup.Core.Install;
 using Setup.Platform.Net;
+using static Lorsalin.Tests.TestFiles;
 
 namespace Lorsalin.Tests;
 
@@ -27,7 +27,7 @@ public sealed class DeployTests : IDisposable
 
     public DeployTests()
     {
-        var stubs = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(SourcePath()))!, "stubs");
+        var stubs = Path.Combine(Repo, "stubs");
         var path = Environment.GetEnvironmentVariable("PATH") ?? "/usr/sbin:/usr/bin:/sbin:/bin";
         if (!path.StartsWith(stubs + ":")) Environment.SetEnvironmentVariable("PATH", stubs + ":" + path);
         _log = Path.Combine(_root, "systemctl.log");
@@ -183,7 +183,9 @@ public sealed class DeployTests : IDisposable
         {
             Release(content, kind, "[]");
             Write(Path.Combine(content, "framework", kind, "Binaries", host + ".dll"));
-            Write(Path.Combine(content, "framework", kind, "Binaries", host), kind == "Web" ? UnixFileMode.UserExecute : 0);
+            var apphost = Path.Combine(content, "framework", kind, "Binaries", host);
+            Write(apphost);
+            File.SetUnixFileMode(apphost, File.GetUnixFileMode(apphost) | (kind == "Web" ? UnixFileMode.UserExecute : 0));
         }
         Write(Path.Combine(content, "framework", "ApplicationService", "Binaries", "appsettings.json"),
             text: """{"Update":{"StorePublicKeyBase64":"shipped-key"},"Licensing":{"PublicKeyPem":"shipped-pem"}}""");
@@ -218,13 +220,6 @@ public sealed class DeployTests : IDisposable
         Write(Path.Combine(content, "framework", kind, "manifest.json"),
             text: $$"""{"Category":"{{kind}}","Version":"1.0.0","Major":1,"Minor":0,"Revision":0,"Signer":"tests","Packages":{{packages}}}""");
 
-    private static void Write(string path, UnixFileMode execute = 0, string text = "")
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        File.SetUnixFileMode(path, File.GetUnixFileMode(path) | execute);
-    }
-
     private static async Task<FrameworkDeployResult> Deploy((FrameworkDeployOptions Options, Dictionary<FrameworkCategoryKind, string> Roots) install) =>
         await new FrameworkDeployer().DeployAsync(install.Options, install.Roots, null, CancellationToken.None);
 
@@ -232,13 +227,6 @@ public sealed class DeployTests : IDisposable
 
     private static JsonNode Config(FrameworkDeployOptions options, string service) =>
         JsonNode.Parse(File.ReadAllText(Path.Combine(options.InstallPath, "Services", service, "appsettings.json")))!;
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     /// <summary>Listens on <paramref name="count"/> consecutive loopback ports.</summary>
     private static List<TcpListener> TakeRange(int count, out int basePort)
@@ -270,6 +258,4 @@ public sealed class DeployTests : IDisposable
         process.WaitForExit();
         return (process.ExitCode, output.Trim());
     }
-
-    private static string SourcePath([CallerFilePath] string path = "") => path;
 }

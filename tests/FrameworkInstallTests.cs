@@ -9,6 +9,7 @@ using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using Setup.Core.Install;
 using static Setup.Core.Install.FrameworkCategoryKind;
+using static Lorsalin.Tests.TestFiles;
 
 namespace Lorsalin.Tests;
 
@@ -187,12 +188,6 @@ public sealed class FrameworkInstallTests : IAsyncLifetime
         using (var writer = new StreamWriter(zip.CreateEntry($"lib/net10.0/{id}.dll").Open()))
             writer.Write(version);
         return new JsonObject { ["Id"] = id, ["Version"] = version, ["Sha256"] = NuGetPayloadLayout.ComputeSha256(path) };
-    }
-
-    static void Write(string path, string text)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
     }
 
     static JsonNode Json(string path) => JsonNode.Parse(File.ReadAllText(path))!;

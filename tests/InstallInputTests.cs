@@ -4,6 +4,7 @@ using System.Text;
 using Lorsalin.Stubs;
 using Setup.Core.Federation;
 using Setup.Core.Input;
+using static Lorsalin.Tests.TestFiles;
 
 namespace Lorsalin.Tests;
 
@@ -99,15 +100,6 @@ public sealed class InstallInputTests : IDisposable
         var r = Silent(Flags(name: "Node1", mainUrl: mainUrl));
         options = r.Options;
         return r.Codes;
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     /// <summary>A host on 127.0.0.1 answering the given paths with the given JSON and anything else 404, empty.</summary>

@@ -1,7 +1,7 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using Lorsalin.Stubs;
+using static Lorsalin.Tests.TestFiles;
 
 namespace Lorsalin.Tests;
 
@@ -14,7 +14,6 @@ namespace Lorsalin.Tests;
 public sealed class InstallerEndToEndTests : IAsyncLifetime
 {
     private const string ServiceUser = "lrse2etest";
-    private static readonly string Repo = Path.GetDirectoryName(Path.GetDirectoryName(SourcePath()))!;
     /// <summary>Where 002_Setup built the program: its own output folder, of the same configuration as this test's.</summary>
     private static readonly string ProgramDir = Path.Combine(Repo, "002_Setup", Path.GetRelativePath(Path.Combine(Repo, "tests"), AppContext.BaseDirectory));
     private readonly string _root = Directory.CreateTempSubdirectory("e2e-").FullName;
@@ -87,6 +86,4 @@ public sealed class InstallerEndToEndTests : IAsyncLifetime
         using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         return reader.ReadToEnd();
     }
-
-    private static string SourcePath([CallerFilePath] string path = "") => path;
 }

@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using Lorsalin.Stubs;
 using Setup.Core.Install;
+using static Lorsalin.Tests.TestFiles;
 
 namespace Lorsalin.Tests;
 
@@ -134,12 +135,6 @@ public sealed class StoreAppsProvisioningTests : IAsyncLifetime
 
     private static void WriteAppXml(string dir) =>
         Write(Path.Combine(dir, "app.xml"), $"<Application><Name>{App}</Name><SolutionId>{SolutionId}</SolutionId></Application>");
-
-    private static void Write(string path, string text)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-    }
 
     private static IEnumerable<JsonNode?> Solutions(string inst)
     {
