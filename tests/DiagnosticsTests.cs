@@ -61,6 +61,10 @@ public sealed class LogProxyHost : IAsyncLifetime
 [CollectionDefinition("LogProxy")]
 public sealed class LogProxyCollection : ICollectionFixture<LogProxyHost>;
 
+/// <summary>Tests that swap Console.Out run alone: any other test's log line would land in what they capture.</summary>
+[CollectionDefinition("Console", DisableParallelization = true)]
+public sealed class ConsoleCollection;
+
 [Collection("LogProxy")]
 public sealed class LogProxyPathTests(LogProxyHost host)
 {
