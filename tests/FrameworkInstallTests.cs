@@ -96,6 +96,7 @@ public sealed class FrameworkInstallTests : IAsyncLifetime
     [InlineData("sha256", "hash mismatch")]
     [InlineData("closure", "NO third-party closure")]
     [InlineData("versions", "inconsistent versions")]
+    [InlineData("host", "has no Binaries/ directory")]
     public async Task RefusedRelease_SaysWhy_LeavesNoStaging_AndRestoresThePreviousInstall(string fault, string message)
     {
         Publish("1.0.0");
@@ -105,8 +106,10 @@ public sealed class FrameworkInstallTests : IAsyncLifetime
             if (fault == "versions" && kind == Web) manifest["Version"] = "1.2.0";
             if (fault == "sha256" && kind == Framework) manifest["Packages"]![0]!["Sha256"] = new string('0', 64);
             if (fault == "closure" && kind == Framework) manifest["Packages"]!.AsArray().RemoveAt(1);
+            if (fault == "host" && kind == ApplicationService) Directory.Delete(Path.Combine(Content, "framework", kind.ToString(), "Binaries"), recursive: true);
         });
-        var options = Options(All);
+        // "host" fails after the Framework step has deployed, as the installer orders the categories.
+        var options = fault == "host" ? Options(Framework, ApplicationService, WorkflowService, Web) : Options(All);
         if (fault == "store-key") options.StorePublicKeyBase64 = Convert.ToBase64String(ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo());
         if (fault == "signer-key") options.SignerPublicKey = new Ed25519PrivateKeyParameters(new SecureRandom()).GeneratePublicKey().GetEncoded();
         if (fault == "minimum") options.MinimumVersion = "2.0.0";
@@ -117,6 +120,7 @@ public sealed class FrameworkInstallTests : IAsyncLifetime
         Assert.Empty(Directory.GetDirectories(InstallPath, ".staging-*"));
         Assert.Equal("1.0.0", File.ReadAllText(AppServiceDll)); // deployed before the Framework step failed, then rolled back
         Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(VersionDir, "active-framework.txt")));
+        Assert.False(Directory.Exists(Path.Combine(Nugets, "NugetLibs", "Lorsalin.Gate", "1.1.0")));
     }
 
     FrameworkInstallOptions Options(params FrameworkCategoryKind[] categories) => new()

@@ -91,6 +91,17 @@ public sealed class InstallInputTests : IDisposable
         Assert.Equal(2, output.ToString().Split("Installation type").Length - 1);
     }
 
+    [Fact]
+    public void Console_SecondaryIsAskedAgain_WhenTheMainNameIsTyped()
+    {
+        var options = Flags();
+        var source = new ConsoleInstallInputSource(new StringReader("n\n\ndefault\nBranch\n"), new StringWriter());   // then end of input
+
+        InstallInputResolver.Resolve(options, source, out _);
+
+        Assert.Equal((false, "Branch"), (options.IsMainInstance, options.InstanceName));
+    }
+
     // ------------------------------------------------ MAIN verification and registration (stand-in on 127.0.0.1)
 
     private const string Gate = "/gate/runtimeservice/Federation.Identity";
@@ -132,8 +143,14 @@ public sealed class InstallInputTests : IDisposable
         Assert.Equal(main.BaseUrl, options.MainInstanceUrl);
 
         // A front whose own gate says nothing but whose whoami names the MAIN's service URL.
-        using var front = Serve(out var frontUrl, new() { ["/federation/whoami"] = $$"""{"product":"lorsalin","serviceUrl":"{{main.BaseUrl}}"}""" });
+        var whoAmI = $$"""{"product":"lorsalin","serviceUrl":"{{main.BaseUrl}}"}""";
+        using var front = Serve(out var frontUrl, new() { ["/federation/whoami"] = whoAmI });
         Assert.Empty(Secondary(frontUrl, out options));
+        Assert.Equal(main.BaseUrl, options.MainInstanceUrl);
+
+        // A gate that answers an error object naming no product says nothing either.
+        using var erring = Serve(out var erringUrl, new() { [Gate] = """{"error":"not found"}""", ["/federation/whoami"] = whoAmI });
+        Assert.Empty(Secondary(erringUrl, out options));
         Assert.Equal(main.BaseUrl, options.MainInstanceUrl);
     }
 

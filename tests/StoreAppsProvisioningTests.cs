@@ -69,6 +69,16 @@ public sealed class StoreAppsProvisioningTests : IAsyncLifetime
         Assert.Contains("failed at step 'verify-signature'", result.Error);
         Assert.False(Directory.Exists(Path.Combine(tampered, "Applications")));
 
+        var unlisted = NewInstance();
+        result = await InstallAsync(unlisted, new HttpClient(new Meddler(AddUnlistedFile, serveAltered: true)));
+        Assert.Contains("failed at step 'verify-checksums'", result.Error);
+        Assert.Contains("bin/extra.dll' is not listed in checksum.files", result.Error);
+        Assert.False(Directory.Exists(Path.Combine(unlisted, "Applications")));
+
+        result = await InstallAsync(NewInstance(), new HttpClient(new Answer("<html>Store maintenance</html>")));
+        Assert.Equal((false, $"Base-app catalog lookup failed: The answer at {_store.BaseUrl}/api/instance/baseapps is not a base-app catalog."),
+            (result.Success, result.Error));
+
         var mismatched = NewInstance();
         result = await InstallAsync(mismatched, new HttpClient(new Meddler(ChangeManifest, serveAltered: false)));
         Assert.Contains("failed at step 'package-download'", result.Error);
@@ -77,6 +87,19 @@ public sealed class StoreAppsProvisioningTests : IAsyncLifetime
         // The refused download leaves nothing behind that a later, sound install would resume from.
         var retry = await InstallAsync(mismatched, new HttpClient());
         Assert.True(retry.Success, retry.Error);
+    }
+
+    [Fact]
+    public async Task APartialDownloadStartsOverWhenTheServerIgnoresItsRange()
+    {
+        var inst = NewInstance();
+        _store.Grant(_instanceId, App);
+        Write(Path.Combine(inst, "downloads", App + ".crpck.part"), "earlier bytes");
+
+        var result = await InstallAsync(inst, new HttpClient(new Meddler(crpck => crpck, serveAltered: true)));
+
+        Assert.True(result.Success, result.Error);
+        Assert.False(File.Exists(Path.Combine(inst, "downloads", App + ".crpck.part")));
     }
 
     [Fact]
@@ -162,6 +185,24 @@ public sealed class StoreAppsProvisioningTests : IAsyncLifetime
             writer.Write(text.Replace(Ver, "9.9.9"));
         }
         return buffer.ToArray();
+    }
+
+    /// <summary>The .crpck with a payload file that its signed checksum table does not list.</summary>
+    private static byte[] AddUnlistedFile(byte[] crpck)
+    {
+        var buffer = new MemoryStream();
+        buffer.Write(crpck);
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Update, leaveOpen: true))
+        using (var writer = new StreamWriter(zip.CreateEntry($"Applications/{App}/{Ver}/bin/extra.dll").Open()))
+            writer.Write("unlisted");
+        return buffer.ToArray();
+    }
+
+    /// <summary>Answers every request 200 with <paramref name="body"/>.</summary>
+    private sealed class Answer(string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body) });
     }
 
     /// <summary>Between installer and Store: the grant names the sha256 of the altered package; the download

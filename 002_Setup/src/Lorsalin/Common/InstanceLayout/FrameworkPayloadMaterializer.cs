@@ -162,9 +162,9 @@ namespace Lorsalin.Common.InstanceLayout
             string binariesRoot = Path.GetFullPath(binariesDir).TrimEnd(Path.DirectorySeparatorChar);
 
             var result = new FrameworkPayloadMaterializationResult();
-            // The key is the full destination path compared ordinally, so two entries that differ
-            // only by case are not counted as a collision, even on a case-insensitive file system.
-            var writtenBy = new Dictionary<string, string>(StringComparer.Ordinal);
+            // The key is the full destination path, compared ignoring case where the file system
+            // does (Windows, macOS), so two entries that differ only by case count as a collision there.
+            var writtenBy = new Dictionary<string, string>(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 
             foreach (FrameworkPayloadLayoutEntry entry in entries)
             {

@@ -389,13 +389,18 @@ public static class InstallInputResolver
         for (int round = 0; round < MaxPromptRounds; round++)
         {
             string asked = source.Ask("Instance name", offered);
-            // A typed "Default" is accepted here even for a secondary installation; only the
-            // silent path and the offered default exclude it.
             string candidate = string.IsNullOrWhiteSpace(asked) ? (offered ?? string.Empty) : asked.Trim();
 
             if (string.IsNullOrWhiteSpace(candidate))
             {
                 log?.Report("[input] Instance name is required for a secondary installation.");
+                continue;
+            }
+
+            // A typed "Default", in any case, is refused for a secondary installation as well.
+            if (needsUserName && string.Equals(candidate, DefaultInstanceName, StringComparison.OrdinalIgnoreCase))
+            {
+                log?.Report($"[input] Instance name '{candidate}' is reserved for the MAIN installation.");
                 continue;
             }
 

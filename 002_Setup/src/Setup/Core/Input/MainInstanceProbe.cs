@@ -172,6 +172,12 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
                 detail: $"the Federation.Identity answer was not readable JSON ({ex.Message})");
         }
 
+        // An answer that names no product, such as an error object, carries no identity, so
+        // discovery is still tried.
+        if (string.IsNullOrWhiteSpace(identity.Product))
+            return new IdentityOutcome(IdentityKind.NoGate, null, null,
+                detail: "the Federation.Identity gate named no product");
+
         // Product first, then role.
         if (!string.Equals(identity.Product, ExpectedProduct, StringComparison.OrdinalIgnoreCase))
             return new IdentityOutcome(IdentityKind.Rejected, null, "MAIN_URL_NOT_LORSALIN",

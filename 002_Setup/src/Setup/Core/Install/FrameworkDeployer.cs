@@ -70,7 +70,7 @@ public sealed class FrameworkDeployer
         }
         else if (!OperatingSystem.IsWindows() && !string.IsNullOrWhiteSpace(options.ServiceUser))
         {
-            ServiceRegistrar.EnsureSystemUserExistsAsync(options.ServiceUser);
+            ServiceRegistrar.EnsureSystemUserExistsAsync(options.ServiceUser).GetAwaiter().GetResult();
         }
 
         // Create the canonical instance subdirectories and hand the instance tree to the
@@ -719,10 +719,11 @@ public sealed class FrameworkDeployer
                 return (false, offenders, "process could not be started");
             }
 
-            // Both streams are read to the end before WaitForExit, so the child cannot block on a
-            // full pipe buffer.
+            // Both streams are read to the end before WaitForExit, standard error alongside
+            // standard output, so the child cannot block on a full pipe buffer.
+            var stderrRead = process.StandardError.ReadToEndAsync();
             var stdout = process.StandardOutput.ReadToEnd();
-            var stderr = process.StandardError.ReadToEnd();
+            var stderr = stderrRead.GetAwaiter().GetResult();
             process.WaitForExit();
 
             // Only a run with no output at all counts as unmeasured. A non-zero exit that still

@@ -112,9 +112,10 @@ public sealed class FrameworkInstaller
                     tempRoot,
                     ct).ConfigureAwait(false);
             }
-            // Named install aborts propagate as themselves; any other download fault is
-            // wrapped so it is reported as a download failure.
+            // Named install aborts and a cancel propagate as themselves; any other download
+            // fault is wrapped so it is reported as a download failure.
             catch (Setup.Core.Errors.InstallationAbortedException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 throw new InstallationAbortedException(
@@ -303,6 +304,16 @@ public sealed class FrameworkInstaller
                             progress,
                             ct).ConfigureAwait(false);
                         VerifyPlatformAssemblyCoverage(frameworkPackageDir, binariesDir, resolvedVersion, progress);
+
+                        // The Current pools are copied aside into the staging root first and put back by
+                        // the rollback, so a later category's failure leaves them as the version marker names them.
+                        var poolsBackup = Path.Combine(unpackRoot, "Current-backup");
+                        InstancePoolRouter.CopyTreeOverwrite(currentRoot, poolsBackup);
+                        rollback.Add(() =>
+                        {
+                            Directory.Delete(currentRoot, recursive: true);
+                            Directory.Move(poolsBackup, currentRoot);
+                        });
 
                         FrameworkNuGetPayloadInstaller.Install(
                             frameworkPackageDir,

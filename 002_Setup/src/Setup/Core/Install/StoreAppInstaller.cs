@@ -303,8 +303,8 @@ namespace Setup.Core.Install
                 TryDeserialize<StoreAppInstaller.Envelope<StoreAppInstaller.BaseAppsResponse>>(json);
             if (wrapped?.Data is not null) return wrapped.Data;
 
-            // Still nothing — fall back to the flat parse or an empty response.
-            return flat ?? new StoreAppInstaller.BaseAppsResponse();
+            // Still nothing — the body is no catalog, so it is not read as an empty one.
+            throw new InvalidOperationException($"The answer at {url} is not a base-app catalog.");
         }
 
         private async Task<StoreAppInstaller.InstallGrantDto> RequestInstallGrantAsync(
@@ -424,9 +424,9 @@ namespace Setup.Core.Install
                 throw new StoreAppInstallStepException("verify-checksums", "manifest.json parse error: " + ex.Message);
             }
 
-            // Without a checksum section, no per-file hashes are compared. Extraction still
-            // applies its own path rules.
-            if (manifest.Checksum?.Files is null) return; // No checksum section — nothing to verify.
+            // Without a checksum section the payload would go unverified, so the package is refused.
+            if (manifest.Checksum?.Files is null)
+                throw new StoreAppInstallStepException("verify-checksums", "manifest.json has no checksum section.");
 
             foreach (KeyValuePair<string, string> kv in manifest.Checksum.Files)
             {
@@ -451,6 +451,16 @@ namespace Setup.Core.Install
                         "verify-checksums",
                         $"Entry '{relativePath}' SHA-256 mismatch — expected {expectedSha}, got {actualSha}.");
                 }
+            }
+
+            // Every payload file must be listed, since the signature covers the manifest alone.
+            HashSet<string> listed = manifest.Checksum.Files.Keys.Select(k => k.Replace('\\', '/')).ToHashSet(StringComparer.Ordinal);
+            foreach (ZipArchiveEntry entry in archive.Entries)
+            {
+                string fullName = entry.FullName.Replace('\\', '/');
+                if (fullName.EndsWith('/') || (!fullName.Contains('/') && IsReservedEntryName(fullName))) continue;
+                if (!listed.Contains(fullName))
+                    throw new StoreAppInstallStepException("verify-checksums", $"Entry '{entry.FullName}' is not listed in checksum.files.");
             }
         }
 

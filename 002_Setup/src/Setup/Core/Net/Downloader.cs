@@ -192,12 +192,15 @@ public sealed class Downloader
         // untouched.
         response.EnsureSuccessStatusCode();
 
+        // A server that ignores the range answers with the whole body, so the .part file starts over.
+        if (response.StatusCode != HttpStatusCode.PartialContent) resumeFrom = 0;
+
         await using var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        // Append mode keeps the bytes from earlier attempts, so new data lands after the resume
-        // offset.
+        // On a 206 answer, append mode keeps the bytes from earlier attempts, so new data lands
+        // after the resume offset.
         await using var output = new FileStream(
             partPath,
-            FileMode.Append,
+            resumeFrom > 0 ? FileMode.Append : FileMode.Create,
             FileAccess.Write,
             FileShare.Read,
             bufferSize: 81920,
@@ -215,6 +218,7 @@ public sealed class Downloader
                 var actual = new FileInfo(partPath).Length;
                 if (actual != size)
                 {
+                    File.Delete(partPath);
                     throw new InvalidOperationException(
                         $"Downloaded size mismatch: expected {size}, got {actual}.");
                 }
