@@ -183,6 +183,15 @@ public sealed class PipelineTests
     }
 
     [Fact]
+    public void LegacyLevelCodes_SetTheirOwnLevels()
+    {
+        var (pipeline, _, _, _) = Build(null, "MinLevel=Trace", "Categories:Debugging=1", "Categories:Errors=5", "Categories:Fatal=6");
+        Assert.Equal((false, true), (pipeline.IsEnabled(LogLevel.Trace, "Debugging"), pipeline.IsEnabled(LogLevel.Debug, "Debugging")));
+        Assert.Equal((false, true), (pipeline.IsEnabled(LogLevel.Warning, "Errors"), pipeline.IsEnabled(LogLevel.Error, "Errors")));
+        Assert.Equal((false, true), (pipeline.IsEnabled(LogLevel.Error, "Fatal"), pipeline.IsEnabled(LogLevel.Critical, "Fatal")));
+    }
+
+    [Fact]
     public async Task FullBuffer_DropsOldestButKeepsGuaranteed()
     {
         var (pipeline, memory, _, _) = Build(null, "BufferCapacity=2");

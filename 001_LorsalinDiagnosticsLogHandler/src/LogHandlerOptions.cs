@@ -112,10 +112,12 @@ public sealed class LogHandlerOptions
     /// </summary>
     public static LogLevel FromLegacyInt(int legacy) => legacy switch
     {
-        <= 1 => LogLevel.Trace,
-        2 => LogLevel.Debug,
+        <= 0 => LogLevel.Trace,
+        <= 2 => LogLevel.Debug,
         3 => LogLevel.Information,
-        <= 6 => LogLevel.Warning,
+        4 => LogLevel.Warning,
+        5 => LogLevel.Error,
+        6 => LogLevel.Critical,
         _ => LogLevel.Error,
     };
 }

@@ -228,9 +228,15 @@ public sealed class FileSink : ILogSink
     {
         try
         {
-            _stream?.Flush();
-            _stream?.Dispose();
-            _stream = null;
+            try
+            {
+                _stream?.Flush();
+            }
+            finally
+            {
+                _stream?.Dispose();
+                _stream = null;
+            }
         }
         catch
         {
@@ -304,9 +310,15 @@ public sealed class FileSink : ILogSink
         try
         {
             // Errors closing the old file are ignored so they cannot stop the new file from
-            // opening.
-            _stream?.Flush();
-            _stream?.Dispose();
+            // opening; the handle is released even when the flush fails.
+            try
+            {
+                _stream?.Flush();
+            }
+            finally
+            {
+                _stream?.Dispose();
+            }
         }
         catch
         {
