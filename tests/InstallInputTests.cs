@@ -32,6 +32,7 @@ public sealed class InstallInputTests : IDisposable
         Assert.True(r.Ok, string.Join(",", r.Codes));
         Assert.Equal(("Default", "Production"), (r.Options.InstanceName, r.Options.Environment));
         Assert.Equal((5005, 56568, 5006, 80), (r.Options.AppPort, r.Options.MgmtPort, r.Options.WorkflowPort, r.Options.WebPort));
+        Assert.Equal(_dir, Silent(Flags(Path.GetRelativePath(Environment.CurrentDirectory, _dir))).Options.InstallDir);
     }
 
     [Fact]

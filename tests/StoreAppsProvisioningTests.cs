@@ -205,15 +205,16 @@ public sealed class StoreAppsProvisioningTests : IAsyncLifetime
             Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body) });
     }
 
-    /// <summary>Between installer and Store: the grant names the sha256 of the altered package; the download
-    /// then serves the altered bytes (hash holds, signature must not) or the Store's own (hash must not hold).</summary>
+    /// <summary>Between installer and Store: the grant names the sha256 of the altered package and its download
+    /// path relative to the Store; the download then serves the altered bytes (hash holds, signature must not) or
+    /// the Store's own (hash must not hold).</summary>
     private sealed class Meddler(Func<byte[], byte[]> alter, bool serveAltered) : DelegatingHandler(new HttpClientHandler())
     {
         private byte[]? _served;
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
-            if (_served is not null && request.RequestUri!.AbsolutePath.StartsWith("/download/"))
+            if (_served is not null && request.RequestUri is { Scheme: "http", AbsolutePath: var path } && path.StartsWith("/download/"))
                 return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(_served) };
             var response = await base.SendAsync(request, ct);
             if (!request.RequestUri!.AbsolutePath.EndsWith("/install") || !response.IsSuccessStatusCode) return response;
@@ -224,6 +225,7 @@ public sealed class StoreAppsProvisioningTests : IAsyncLifetime
             var altered = alter(original);
             _served = serveAltered ? altered : original;
             grant["Data"]!["ManifestSha256"] = Convert.ToHexString(SHA256.HashData(altered)).ToLowerInvariant();
+            grant["Data"]!["DownloadUrl"] = get.RequestUri!.PathAndQuery;
             return new HttpResponseMessage(response.StatusCode) { Content = new StringContent(grant.ToJsonString()) };
         }
     }

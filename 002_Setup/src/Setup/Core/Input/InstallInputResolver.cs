@@ -137,7 +137,8 @@ public static class InstallInputResolver
             string? problem = ValidateDirectory(candidate, log);
             if (problem is null)
             {
-                options.InstallDir = candidate;
+                // Recorded in full, so a relative answer still gives the services absolute paths.
+                options.InstallDir = Path.GetFullPath(candidate);
                 return;
             }
 

@@ -305,13 +305,13 @@ public sealed class FrameworkInstaller
                             ct).ConfigureAwait(false);
                         VerifyPlatformAssemblyCoverage(frameworkPackageDir, binariesDir, resolvedVersion, progress);
 
-                        // The Current pools are copied aside into the staging root first and put back by
+                        // The Current pools are copied aside into the staging root first and moved back by
                         // the rollback, so a later category's failure leaves them as the version marker names them.
                         var poolsBackup = Path.Combine(unpackRoot, "Current-backup");
                         InstancePoolRouter.CopyTreeOverwrite(currentRoot, poolsBackup);
                         rollback.Add(() =>
                         {
-                            Directory.Delete(currentRoot, recursive: true);
+                            Directory.Move(currentRoot, poolsBackup + "-failed");
                             Directory.Move(poolsBackup, currentRoot);
                         });
 

@@ -171,7 +171,9 @@ namespace Setup.Core.Install
                 throw new StoreAppInstallStepException("install-request", "Store response did not include a manifestSha256.");
             }
 
-            Uri downloadUri = Uri.TryCreate(grant.DownloadUrl, UriKind.Absolute, out Uri? abs)
+            // A root-relative path parses as an absolute file: URI on Unix, so that form is resolved
+            // against the Store as well.
+            Uri downloadUri = Uri.TryCreate(grant.DownloadUrl, UriKind.Absolute, out Uri? abs) && !abs.IsFile
                 ? abs
                 : new Uri(new Uri(baseUrl + "/"), grant.DownloadUrl);
 
