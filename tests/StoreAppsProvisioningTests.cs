@@ -171,30 +171,29 @@ public sealed class StoreAppsProvisioningTests : IAsyncLifetime
             .Select(i => i.Elements().Single(e => e.Name.LocalName == "Name").Value);
 
     /// <summary>The .crpck with its manifest changed after the Store signed it.</summary>
-    private static byte[] ChangeManifest(byte[] crpck)
+    private static byte[] ChangeManifest(byte[] crpck) => Alter(crpck, zip =>
     {
-        var buffer = new MemoryStream();
-        buffer.Write(crpck);
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Update, leaveOpen: true))
-        {
-            var entry = zip.GetEntry("manifest.json")!;
-            string text;
-            using (var reader = new StreamReader(entry.Open())) text = reader.ReadToEnd();
-            entry.Delete();
-            using var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open());
-            writer.Write(text.Replace(Ver, "9.9.9"));
-        }
-        return buffer.ToArray();
-    }
+        var entry = zip.GetEntry("manifest.json")!;
+        string text;
+        using (var reader = new StreamReader(entry.Open())) text = reader.ReadToEnd();
+        entry.Delete();
+        using var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open());
+        writer.Write(text.Replace(Ver, "9.9.9"));
+    });
 
     /// <summary>The .crpck with a payload file that its signed checksum table does not list.</summary>
-    private static byte[] AddUnlistedFile(byte[] crpck)
+    private static byte[] AddUnlistedFile(byte[] crpck) => Alter(crpck, zip =>
+    {
+        using var writer = new StreamWriter(zip.CreateEntry($"Applications/{App}/{Ver}/bin/extra.dll").Open());
+        writer.Write("unlisted");
+    });
+
+    /// <summary>A copy of <paramref name="crpck"/> after <paramref name="change"/> has updated its entries.</summary>
+    private static byte[] Alter(byte[] crpck, Action<ZipArchive> change)
     {
         var buffer = new MemoryStream();
         buffer.Write(crpck);
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Update, leaveOpen: true))
-        using (var writer = new StreamWriter(zip.CreateEntry($"Applications/{App}/{Ver}/bin/extra.dll").Open()))
-            writer.Write("unlisted");
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Update, leaveOpen: true)) change(zip);
         return buffer.ToArray();
     }
 
