@@ -258,7 +258,7 @@ public sealed class FrameworkDeployer
                         var cn = string.IsNullOrWhiteSpace(options.WebPortalHostName)
                             ? Environment.MachineName
                             : options.WebPortalHostName;
-                        customThumb = new Setup.Platform.IIS.SelfSignedCertGenerator().Create(cn, validityYears: 5);
+                        customThumb = new SelfSignedCertGenerator().Create(cn, validityYears: 5);
                         // Only the first eight characters of the thumbprint are logged.
                         progress?.Report($"Self-signed cert created (thumbprint {customThumb.Substring(0, 8)}…)");
                     }
@@ -849,7 +849,7 @@ public sealed class FrameworkDeployer
         return
             "\"ASPNETCORE_ENVIRONMENT=Production\" " +
             $"\"Kestrel__Endpoints__Http__Url=http://127.0.0.1:{ports.Gate}\" " +
-            $"\"Settings__Mode__Management__UIPOrt={ports.ManagementUi}\" " +
+            $"\"Settings__Mode__Management__UIPort={ports.ManagementUi}\" " +
             $"\"Settings__Mode__Management__ServicePort={ports.ManagementService}\" " +
             // Manual, so Application.Service — not the OS — owns the first child start.
             "\"Settings__Mode__Management__StartType=Manual\"";
@@ -964,12 +964,12 @@ public sealed class FrameworkDeployer
 
         // Unix: use the apphost when the extracted payload carries an executable one,
         // otherwise fall back to the host DLL via `dotnet <dll>`.
-        var linuxBinPath = Path.Combine(workingDir, options.ApplicationServiceBin + ".dll");
+        var dllPath = Path.Combine(workingDir, options.ApplicationServiceBin + ".dll");
         // With no app root there is no payload to inspect, so the DLL form is assumed.
         if (string.IsNullOrWhiteSpace(appRoot))
         {
-            progress?.Report($"[update-svc-bin] shape=dotnet-dll path={linuxBinPath} reason=no-app-root");
-            return linuxBinPath;
+            progress?.Report($"[update-svc-bin] shape=dotnet-dll path={dllPath} reason=no-app-root");
+            return dllPath;
         }
         var sourceApphost = Path.Combine(appRoot, options.ApplicationServiceBin);
         // The executable bit is checked on the extracted source, because the working directory
@@ -994,8 +994,8 @@ public sealed class FrameworkDeployer
                 $"does not exist. The Update Service unit is NOT registered rather than pointed at a path " +
                 $"that cannot start — re-extract the ApplicationService package and re-run the installer.");
         }
-        progress?.Report($"[update-svc-bin] shape=dotnet-dll path={linuxBinPath} reason={verdict}");
-        return linuxBinPath;
+        progress?.Report($"[update-svc-bin] shape=dotnet-dll path={dllPath} reason={verdict}");
+        return dllPath;
     }
 
     /// <summary>
@@ -1010,7 +1010,7 @@ public sealed class FrameworkDeployer
         IProgress<string>? progress)
     {
         var failures = new List<string>();
-        var installRoot = Path.Combine(options.InstallPath, "Apps", "Instance", options.InstanceName);
+        var instanceRoot = Path.Combine(options.InstallPath, "Apps", "Instance", options.InstanceName);
 
         // --- Settings:MainPath as it now sits in the shipped appsettings.json ---
         var shippedConfig = Path.Combine(webRoot, "appsettings.json");
@@ -1019,8 +1019,8 @@ public sealed class FrameworkDeployer
         {
             if (File.Exists(shippedConfig))
             {
-                var doc = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(shippedConfig));
-                var settings = doc?["Settings"] as System.Text.Json.Nodes.JsonObject;
+                var doc = JsonNode.Parse(File.ReadAllText(shippedConfig));
+                var settings = doc?["Settings"] as JsonObject;
                 mainPath = settings?["MainPath"]?.GetValue<string>();
             }
             else
@@ -1048,17 +1048,17 @@ public sealed class FrameworkDeployer
             // The comparison is ordinal and ignores trailing separators only, so a case or symlink
             // difference still counts as a mismatch.
             if (!string.Equals(mainPathResolvedDirectory.TrimEnd(Path.DirectorySeparatorChar),
-                               installRoot.TrimEnd(Path.DirectorySeparatorChar),
+                               instanceRoot.TrimEnd(Path.DirectorySeparatorChar),
                                StringComparison.Ordinal))
             {
                 failures.Add($"Settings:MainPath '{mainPath}' resolves to '{mainPathResolvedDirectory}', " +
-                             $"not to this install's instance root '{installRoot}' — Web.Portal would look for " +
+                             $"not to this install's instance root '{instanceRoot}' — Web.Portal would look for " +
                              $"instance.json in the wrong tree");
             }
         }
 
         // --- instance.json ---
-        var versionDirectory = Path.Combine(installRoot, "Version");
+        var versionDirectory = Path.Combine(instanceRoot, "Version");
         var instanceConfiguration = Path.Combine(versionDirectory, "instance.json");
         string resolvedPoolVersion = string.Empty;
         var poolVersionKey = "Framework.Version";
@@ -1072,12 +1072,12 @@ public sealed class FrameworkDeployer
         {
             try
             {
-                var instanceConfigNode = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(instanceConfiguration));
-                var framework = instanceConfigNode?["Framework"] as System.Text.Json.Nodes.JsonObject;
+                var instanceConfigNode = JsonNode.Parse(File.ReadAllText(instanceConfiguration));
+                var framework = instanceConfigNode?["Framework"] as JsonObject;
                 resolvedPoolVersion = framework?["Version"]?.GetValue<string>() ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(resolvedPoolVersion))
                 {
-                    var portal = instanceConfigNode?["Portal"] as System.Text.Json.Nodes.JsonObject;
+                    var portal = instanceConfigNode?["Portal"] as JsonObject;
                     resolvedPoolVersion = portal?["Version"]?.GetValue<string>() ?? string.Empty;
                     poolVersionKey = "Portal.Version";
                 }
@@ -1127,13 +1127,13 @@ public sealed class FrameworkDeployer
             }
             // All failures are returned together, not just the first, so the caller can list each
             // one.
-            return new WebPortalPrerequisites(false, resolvedPoolVersion, poolVersionKey, installRoot, failures);
+            return new WebPortalPrerequisites(false, resolvedPoolVersion, poolVersionKey, instanceRoot, failures);
         }
 
         progress?.Report(
             $"[svc][prereq] Web.Portal OK: '{instanceConfiguration}' present ({poolVersionKey}={resolvedPoolVersion}), " +
-            $"Current/Nugets/NugetLibs carries Lorsalin.Gate.dll, Settings:MainPath → '{installRoot}'");
-        return new WebPortalPrerequisites(true, resolvedPoolVersion, poolVersionKey, installRoot, failures);
+            $"Current/Nugets/NugetLibs carries Lorsalin.Gate.dll, Settings:MainPath → '{instanceRoot}'");
+        return new WebPortalPrerequisites(true, resolvedPoolVersion, poolVersionKey, instanceRoot, failures);
     }
 
     /// <summary>
@@ -1148,12 +1148,12 @@ public sealed class FrameworkDeployer
         FrameworkDeployResult result)
     {
         var shippedConfig = Path.Combine(webRoot, "appsettings.json");
-        var installRoot = Path.Combine(options.InstallPath, "Apps", "Instance", options.InstanceName);
+        var instanceRoot = Path.Combine(options.InstallPath, "Apps", "Instance", options.InstanceName);
 
         var directorySeparator = Path.DirectorySeparatorChar;
         // The trailing separator is part of the expected value. Without it, SetInstallOwnedValue
         // would see a difference and rewrite the key on every run.
-        var mainPath = Path.Combine(installRoot, "Applications") + directorySeparator;
+        var mainPath = Path.Combine(instanceRoot, "Applications") + directorySeparator;
         var logPath = Path.Combine(webRoot, "App_Data", "Logs") + directorySeparator;
         JsonNode? root = null;
         var shippedConfigPresent = File.Exists(shippedConfig);
@@ -1185,7 +1185,7 @@ public sealed class FrameworkDeployer
                          $"(shipped file {(shippedConfigPresent ? "present — install-owned keys rewritten" : "absent — created")})");
 
         SetInstallOwnedValue(settings, "MainPath", mainPath, progress);
-        SetInstallOwnedValue(settings, "AppFileExtender", Path.Combine(installRoot, "Applications"), progress);
+        SetInstallOwnedValue(settings, "AppFileExtender", Path.Combine(instanceRoot, "Applications"), progress);
         SetInstallOwnedValue(settings, "PortalPath", webRoot + directorySeparator, progress);
         SetInstallOwnedValue(settings, "LogPath", logPath, progress);
         SetInstallOwnedValue(settings, "RequestSerializerPath", string.Empty, progress);

@@ -114,7 +114,7 @@ public sealed class FrameworkInstaller
             }
             // Named install aborts and a cancel propagate as themselves; any other download
             // fault is wrapped so it is reported as a download failure.
-            catch (Setup.Core.Errors.InstallationAbortedException) { throw; }
+            catch (InstallationAbortedException) { throw; }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
@@ -260,8 +260,8 @@ public sealed class FrameworkInstaller
                 // root ITSELF has no payload to deploy.
                 if (category != FrameworkCategoryKind.Framework)
                 {
-                    var unpackRootFull = Path.GetFullPath(unpackDir).TrimEnd(Path.DirectorySeparatorChar);
-                    if (string.Equals(Path.GetFullPath(binariesDir).TrimEnd(Path.DirectorySeparatorChar), unpackRootFull, StringComparison.OrdinalIgnoreCase))
+                    var unpackDirFull = Path.GetFullPath(unpackDir).TrimEnd(Path.DirectorySeparatorChar);
+                    if (string.Equals(Path.GetFullPath(binariesDir).TrimEnd(Path.DirectorySeparatorChar), unpackDirFull, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new InstallationAbortedException(
                             SetupErrorCode.ManifestInvalid,
@@ -384,22 +384,22 @@ public sealed class FrameworkInstaller
             catch (Exception pruneEx) { Console.Error.WriteLine($"[FrameworkInstaller] backup prune failed: {pruneEx.Message}"); }
 
             // Where each installed category's binaries now live.
-            var extractedRoots2 = new Dictionary<FrameworkCategoryKind, string>();
+            var installedRoots = new Dictionary<FrameworkCategoryKind, string>();
             if (manifests.ContainsKey(FrameworkCategoryKind.Framework))
-                extractedRoots2[FrameworkCategoryKind.Framework] = Path.Combine(nugetsRoot, "NugetLibs");
+                installedRoots[FrameworkCategoryKind.Framework] = Path.Combine(nugetsRoot, "NugetLibs");
             if (manifests.ContainsKey(FrameworkCategoryKind.ApplicationService))
-                extractedRoots2[FrameworkCategoryKind.ApplicationService] = appSvcRoot;
+                installedRoots[FrameworkCategoryKind.ApplicationService] = appSvcRoot;
             if (manifests.ContainsKey(FrameworkCategoryKind.WorkflowService))
-                extractedRoots2[FrameworkCategoryKind.WorkflowService] = wfSvcRoot;
+                installedRoots[FrameworkCategoryKind.WorkflowService] = wfSvcRoot;
             if (manifests.ContainsKey(FrameworkCategoryKind.Web))
-                extractedRoots2[FrameworkCategoryKind.Web] = webRoot;
+                installedRoots[FrameworkCategoryKind.Web] = webRoot;
 
             InstallSwapHelper.TryDeleteDirectory(unpackRoot);
             return new FrameworkInstallResult
             {
                 Success = true,
                 Version = resolvedVersion,
-                ExtractedRoots = extractedRoots2,
+                ExtractedRoots = installedRoots,
             };
         }
         catch
@@ -533,12 +533,12 @@ public sealed class FrameworkInstaller
             + CountFiles(runtimesDir)
             + CountFlatForeignAssemblies(binariesDir);
 
-        var packageTreeFiles = 0;
+        var foreignPackageCount = 0;
         for (var i = 0; i < manifestPackages.Count; i++)
         {
             if (!IsLorsalinOwnedPackageId(manifestPackages[i].Id))
             {
-                packageTreeFiles++;
+                foreignPackageCount++;
             }
         }
 
@@ -550,17 +550,17 @@ public sealed class FrameworkInstaller
                     $"Third-party closure: from the payload ({payloadFileCount} file(s) under " +
                     "Binaries/NugetLibs, Binaries/runtimes " +
                     $"and the flat Binaries listing)" +
-                    (packageTreeFiles > 0 ? $", plus {packageTreeFiles} foreign package(s) from the NuGet channel." : "."));
+                    (foreignPackageCount > 0 ? $", plus {foreignPackageCount} foreign package(s) from the NuGet channel." : "."));
             }
             return;
         }
 
-        if (packageTreeFiles > 0)
+        if (foreignPackageCount > 0)
         {
             if (progress is not null)
             {
                 progress.Report(
-                    $"Third-party closure: from the NuGet channel ({packageTreeFiles} foreign package(s) in " +
+                    $"Third-party closure: from the NuGet channel ({foreignPackageCount} foreign package(s) in " +
                     $"manifest.packages[]). The payload carried no foreign tree — that is the expected " +
                     $"shape since Categories:Framework:EmitForeignPayload was retired, not a defect.");
             }
@@ -612,8 +612,8 @@ public sealed class FrameworkInstaller
                 continue;
             }
 
-            throw new Setup.Core.Errors.InstallationAbortedException(
-                Setup.Core.Errors.SetupErrorCode.ManifestInvalid,
+            throw new InstallationAbortedException(
+                SetupErrorCode.ManifestInvalid,
                 $"manifest.payloadLayout routes '{entry.Id}' {entry.Version} to '{(string.IsNullOrEmpty(entry.Target) ? "(category root)" : entry.Target)}', but manifest.packages[] does not declare that id at that version, so its contents could not be verified against anything. The two lists are emitted from the same source by the producer — a disagreement between them means the release was built by a tool that no longer matches this installer. " + RefusedInstallScopeNotice);
         }
 
@@ -668,7 +668,7 @@ public sealed class FrameworkInstaller
     /// assemblies, excluding <c>CR_</c>-prefixed ones.
     /// </summary>
     private static bool IsCrossChannelComparable(string fileName) =>
-        Lorsalin.Common.InstanceLayout.InstancePoolRouter.IsPlatformOwned(fileName)
+        InstancePoolRouter.IsPlatformOwned(fileName)
         && !fileName.StartsWith("CR_", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
