@@ -90,7 +90,7 @@ internal sealed class NupkgFetcher(HttpClient http)
       throw new NupkgIntegrityException($"Package {id} {version} from {url} has sha256 {sha}, expected {expectedSha256}.");
 
     Directory.CreateDirectory(destinationDir);
-    var path = System.IO.Path.Combine(destinationDir, $"{id}.{version}.nupkg");
+    var path = Path.Combine(destinationDir, $"{id}.{version}.nupkg");
     await File.WriteAllBytesAsync(path, body, ct).ConfigureAwait(false);
     return NupkgFetchResult.Ok(path, sha);
   }

@@ -410,21 +410,21 @@ namespace Lorsalin.Common.InstanceLayout
 
             // prefix/{tfm}/{file...} — the prefix is followed by the '/', and the tfm by ANOTHER '/'
             // and a non-empty file name.
-            int targetEnd = normalizedEntryName.IndexOf('/', separator + 1);
-            if (targetEnd < 0)
+            int tfmEnd = normalizedEntryName.IndexOf('/', separator + 1);
+            if (tfmEnd < 0)
             {
                 return null;
             }
             // Two slashes in a row after the prefix mean an empty tfm segment. Refusing it keeps
             // "lib//x.dll" out of the root.
-            if (targetEnd == separator + 1)
+            if (tfmEnd == separator + 1)
             {
                 return null;
             }
 
             // Everything after the tfm is kept. For example, "lib/net8.0/sub/a.dll" yields
             // "sub/a.dll".
-            string remainder = normalizedEntryName.Substring(targetEnd + 1);
+            string remainder = normalizedEntryName.Substring(tfmEnd + 1);
             if (remainder.Length == 0)
             {
                 return null;

@@ -5,7 +5,7 @@ namespace Lorsalin.Common.InstanceLayout
 {
     /// <summary>
     /// One delta entry: the expected package, what (if anything) is installed under that identity, and
-    /// the rule-5 kind the pair maps to.
+    /// the kind the pair maps to.
     /// </summary>
     public sealed class NuGetDeltaEntry
     {
@@ -206,7 +206,7 @@ namespace Lorsalin.Common.InstanceLayout
                 installedVersionsById.TryGetValue(expected.Id, out List<string>? rawVersions);
                 IReadOnlyList<string> idVersions = rawVersions != null
                     ? rawVersions.OrderBy(x => x, StringComparer.Ordinal).ToList()
-                    : (IReadOnlyList<string>)Array.Empty<string>();
+                    : Array.Empty<string>();
 
                 // With no directory at this exact version, the kind depends only on whether the id
                 // has any other version. For example, 1.2 installed and 1.3 expected gives Upgrade
@@ -263,7 +263,7 @@ namespace Lorsalin.Common.InstanceLayout
                     installedVersionsById.TryGetValue(item.Id, out List<string>? versions);
                     IReadOnlyList<string> idVersions = versions != null
                         ? versions.OrderBy(x => x, StringComparer.Ordinal).ToList()
-                        : (IReadOnlyList<string>)Array.Empty<string>();
+                        : Array.Empty<string>();
                     entries.Add(new NuGetDeltaEntry(NuGetDeltaKind.Orphan, item.Id, item.Version, idVersions,
                         "installed but not declared by this payload; kept (versions coexist by design)"));
                 }

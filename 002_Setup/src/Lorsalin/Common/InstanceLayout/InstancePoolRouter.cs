@@ -309,7 +309,7 @@ public static class InstancePoolRouter
 
     // Name the parked assemblies, so it is visible which of this release's assemblies are installed but
     // not in use. Report only here.
-    var deniedPlacements = placements
+    var parkedAssemblyNames = placements
       .Where(p => p.Action == PlacementAction.DivertedCollision
         && p.RelativePath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
       .Select(p => Path.GetFileName(p.RelativePath))
@@ -317,12 +317,12 @@ public static class InstancePoolRouter
     // Only parked .dll files are named; parked non-dll files are counted in the earlier warning
     // but not listed here. At most ten names are shown, e.g. 13 parked gives ten names plus "...
     // (+3 more)".
-    if (deniedPlacements.Count > 0)
+    if (parkedAssemblyNames.Count > 0)
     {
-      var preview = string.Join(", ", deniedPlacements.Take(10));
-      if (deniedPlacements.Count > 10) preview += $", ... (+{deniedPlacements.Count - 10} more)";
+      var preview = string.Join(", ", parkedAssemblyNames.Take(10));
+      if (parkedAssemblyNames.Count > 10) preview += $", ... (+{parkedAssemblyNames.Count - 10} more)";
       log?.Invoke(
-        $"route[{FrameworkCategoryName}]: WARNING {deniedPlacements.Count} assembly(ies) parked under " +
+        $"route[{FrameworkCategoryName}]: WARNING {parkedAssemblyNames.Count} assembly(ies) parked under " +
         $"'{IncomingDirectoryPrefix}{releaseVersion}' and are NOT on any probe path: {preview}. " +
         $"The instance will keep loading the copies already in the pool, so this release's version of each of " +
         $"these is INSTALLED BUT NOT IN USE.");
@@ -609,8 +609,7 @@ public static class InstancePoolRouter
         // otherwise get a second copy of the same type loaded. The new build is parked beside the pool
         // root for deliberate adoption instead.
         var parked = Path.Combine(Path.Combine(collisionScanRoot, IncomingDirectoryPrefix + Sanitize(releaseVersion)), relativeInDest);
-        var parkedDir = Path.GetDirectoryName(parked);
-        Directory.CreateDirectory(parkedDir);
+        Directory.CreateDirectory(Path.GetDirectoryName(parked)!);
         // A parked copy overwrites any earlier parked copy of the same release at that path; the
         // pooled rival is never touched.
         CopyWithMode(sourceFile, parked, stats);

@@ -208,8 +208,7 @@ internal sealed class VerifiedInstallReceipt
 
   internal void WriteAtomic(string destinationPath)
   {
-    var payload = Serialize();
-    WriteAtomicBytes(destinationPath, payload);
+    WriteAtomicBytes(destinationPath, Serialize());
   }
 
   /// <summary>
