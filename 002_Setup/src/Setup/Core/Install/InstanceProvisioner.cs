@@ -291,8 +291,7 @@ public sealed class InstanceProvisioner
     private static void MaterializeDefaultSite(string installDir, string instRoot, string siteHost,
         IProgress<string> progress, CancellationToken ct)
     {
-        var embedded = Path.Combine(new[] { installDir, "Services", "Application Service" }
-            .Concat("BaseSites/ManagementSite/Site".Split('/')).ToArray());
+        var embedded = Path.Combine(installDir, "Services", "Application Service", "BaseSites", "ManagementSite", "Site");
         var siteDir = Path.Combine(instRoot, "Sites", siteHost);
         if (Directory.Exists(siteDir))
         {
@@ -321,7 +320,7 @@ public sealed class InstanceProvisioner
             throw new InvalidOperationException(
                 $"embedded Management Site has no settings.xml ('{settingsPath}') — no merge base can be written.");
         }
-        var basePath = Path.Combine(new[] { siteDir }.Concat(".lorsalin/settings.base.xml".Split('/')).ToArray());
+        var basePath = Path.Combine(siteDir, ".lorsalin", "settings.base.xml");
         if (File.Exists(basePath))
         {
             progress?.Report("[provision] settings.xml merge base already present — left untouched.");

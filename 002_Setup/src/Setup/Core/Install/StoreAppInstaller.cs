@@ -68,7 +68,7 @@ namespace Setup.Core.Install
             string baseUrl = (storeBaseUrl ?? string.Empty).TrimEnd('/');
 
             // 1. Fetch the baseapps list.
-            StoreAppInstaller.BaseAppsResponse listResp;
+            BaseAppsResponse listResp;
             try
             {
                 progress?.Report("Querying Store base apps at " + baseUrl + BaseAppsPath + " ...");
@@ -102,7 +102,7 @@ namespace Setup.Core.Install
                 return result;
             }
 
-            foreach (StoreAppInstaller.BaseAppDto app in listResp.Apps)
+            foreach (BaseAppDto app in listResp.Apps)
             {
                 // Cancellation is checked between apps, and both handlers above rethrow it. Apps
                 // already promoted before a cancellation or a later failure stay installed.
@@ -147,7 +147,7 @@ namespace Setup.Core.Install
             string instanceId,
             string instanceJwt,
             string publicKeyBase64,
-            StoreAppInstaller.BaseAppDto app,
+            BaseAppDto app,
             IProgress<string>? progress,
             CancellationToken ct)
         {
@@ -159,7 +159,7 @@ namespace Setup.Core.Install
 
             // ── Step 3a: POST /api/instance/install for a download URL + SHA-256 ──
             progress?.Report($"[{appName}] Requesting install grant from Store ...");
-            StoreAppInstaller.InstallGrantDto grant = await RequestInstallGrantAsync(
+            InstallGrantDto grant = await RequestInstallGrantAsync(
                 baseUrl, instanceId, instanceJwt, app.AppKey, app.LatestVersion, ct).ConfigureAwait(false);
 
             if (string.IsNullOrWhiteSpace(grant.DownloadUrl))
@@ -283,7 +283,7 @@ namespace Setup.Core.Install
         // HTTP — catalog + install grant
         // ─────────────────────────────────────────────────────────────────────
 
-        private async Task<StoreAppInstaller.BaseAppsResponse> FetchBaseAppsAsync(string baseUrl, CancellationToken ct)
+        private async Task<BaseAppsResponse> FetchBaseAppsAsync(string baseUrl, CancellationToken ct)
         {
             string url = baseUrl + BaseAppsPath;
             using HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -296,20 +296,20 @@ namespace Setup.Core.Install
                 throw new InvalidOperationException($"HTTP {(int)resp.StatusCode} at {url}");
 
             // Body may either be a bare BaseAppsResponse or wrapped in the Store envelope.
-            StoreAppInstaller.BaseAppsResponse? flat = TryDeserialize<StoreAppInstaller.BaseAppsResponse>(json);
+            BaseAppsResponse? flat = TryDeserialize<BaseAppsResponse>(json);
             // Requires Apps to be non-null, because an enveloped body also deserializes as a flat
             // response whose Apps is null. Accepting that would skip the envelope parse below.
             if (flat?.Apps is not null) return flat;
 
-            StoreAppInstaller.Envelope<StoreAppInstaller.BaseAppsResponse>? wrapped =
-                TryDeserialize<StoreAppInstaller.Envelope<StoreAppInstaller.BaseAppsResponse>>(json);
+            Envelope<BaseAppsResponse>? wrapped =
+                TryDeserialize<Envelope<BaseAppsResponse>>(json);
             if (wrapped?.Data is not null) return wrapped.Data;
 
             // Still nothing — the body is no catalog, so it is not read as an empty one.
             throw new InvalidOperationException($"The answer at {url} is not a base-app catalog.");
         }
 
-        private async Task<StoreAppInstaller.InstallGrantDto> RequestInstallGrantAsync(
+        private async Task<InstallGrantDto> RequestInstallGrantAsync(
             string baseUrl,
             string instanceId,
             string instanceJwt,
@@ -335,7 +335,7 @@ namespace Setup.Core.Install
             {
                 // On HTTP failure, the Store's envelope message is appended when the body parses.
                 // Otherwise only the status and URL are reported.
-                string? storeMsg = TryDeserialize<StoreAppInstaller.Envelope<StoreAppInstaller.InstallGrantDto>>(json)?.Message;
+                string? storeMsg = TryDeserialize<Envelope<InstallGrantDto>>(json)?.Message;
                 throw new StoreAppInstallStepException("install-request",
                     $"HTTP {(int)resp.StatusCode} at {url}" +
                     (string.IsNullOrWhiteSpace(storeMsg) ? string.Empty : ": " + storeMsg));
@@ -344,10 +344,10 @@ namespace Setup.Core.Install
             // The envelope is tried first here. A bare grant deserializes as an envelope with null
             // Data and falls through, whereas an envelope parsed as a flat grant would yield an
             // all-null grant instead of null.
-            StoreAppInstaller.Envelope<StoreAppInstaller.InstallGrantDto>? wrapped = TryDeserialize<StoreAppInstaller.Envelope<StoreAppInstaller.InstallGrantDto>>(json);
+            Envelope<InstallGrantDto>? wrapped = TryDeserialize<Envelope<InstallGrantDto>>(json);
             if (wrapped?.Data is not null) return wrapped.Data;
 
-            StoreAppInstaller.InstallGrantDto? flat = TryDeserialize<StoreAppInstaller.InstallGrantDto>(json);
+            InstallGrantDto? flat = TryDeserialize<InstallGrantDto>(json);
             if (flat is null)
                 throw new StoreAppInstallStepException("install-request", "Install response was not valid JSON.");
             return flat;
@@ -418,7 +418,7 @@ namespace Setup.Core.Install
             CrpckManifestDto manifest;
             try
             {
-                manifest = JsonSerializer.Deserialize<StoreAppInstaller.CrpckManifestDto>(manifestBytes, s_jsonOpts)
+                manifest = JsonSerializer.Deserialize<CrpckManifestDto>(manifestBytes, s_jsonOpts)
                     ?? throw new JsonException("manifest.json deserialized to null.");
             }
             catch (JsonException ex)
@@ -560,10 +560,10 @@ namespace Setup.Core.Install
                 string[] parts = entry.FullName.Replace('\\', '/').Split('/');
                 if (parts.Length < 3) continue;
                 if (!string.Equals(parts[0], "Applications", StringComparison.OrdinalIgnoreCase)) continue;
-                (string, string) candidate = (parts[1], parts[2]);
+                (string name, string version) candidate = (parts[1], parts[2]);
                 // A path whose name segment matches appName wins outright. Otherwise the first
                 // Applications entry in archive order decides.
-                if (string.Equals(candidate.Item1, appName, StringComparison.OrdinalIgnoreCase)) return candidate;
+                if (string.Equals(candidate.name, appName, StringComparison.OrdinalIgnoreCase)) return candidate;
                 if (firstAppSlot is null) firstAppSlot = candidate;
             }
 
@@ -586,27 +586,27 @@ namespace Setup.Core.Install
             lock (InstanceRegistryLock)
             {
                 RejectLinkedAncestors(versionDir);
-                JsonObject obj;
+                JsonObject root;
                 if (File.Exists(instanceJsonPath))
                 {
                     // An existing file that is not a JSON object stops the install, rather than
                     // being replaced and losing other solutions.
-                    obj = JsonNode.Parse(File.ReadAllText(instanceJsonPath)) as JsonObject
+                    root = JsonNode.Parse(File.ReadAllText(instanceJsonPath)) as JsonObject
                         ?? throw new StoreAppInstallStepException(
                             "instance-json",
                             instanceJsonPath + " did not parse as a JSON object.");
                 }
                 else
                 {
-                    obj = new JsonObject { ["Hash"] = string.Empty, ["Solutions"] = new JsonArray(), ["Services"] = new JsonArray() };
+                    root = new JsonObject { ["Hash"] = string.Empty, ["Solutions"] = new JsonArray(), ["Services"] = new JsonArray() };
                 }
 
                 // A missing or non-array Solutions value is replaced with an empty array. Other
                 // top-level keys are kept as read.
-                if (obj["Solutions"] is not JsonArray solutionsArray)
+                if (root["Solutions"] is not JsonArray solutionsArray)
                 {
                     solutionsArray = new JsonArray();
-                    obj["Solutions"] = solutionsArray;
+                    root["Solutions"] = solutionsArray;
                 }
 
                 string nowUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
@@ -649,7 +649,7 @@ namespace Setup.Core.Install
                     });
                 }
 
-                AtomicWriteUtf8(instanceJsonPath, obj.ToJsonString(s_jsonWriteOpts));
+                AtomicWriteUtf8(instanceJsonPath, root.ToJsonString(s_jsonWriteOpts));
             }
         }
 
@@ -713,8 +713,7 @@ namespace Setup.Core.Install
                 XElement? solutionIdElement = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "SolutionId");
                 if (solutionIdElement is null) return Guid.Empty;
 
-                string? text = solutionIdElement.Value?.Trim();
-                return Guid.TryParse(text, out Guid id) ? id : Guid.Empty;
+                return Guid.TryParse(solutionIdElement.Value?.Trim(), out Guid id) ? id : Guid.Empty;
             }
             catch
             {
