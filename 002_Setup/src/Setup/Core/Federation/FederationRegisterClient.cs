@@ -211,14 +211,14 @@ public sealed class FederationRegisterClient
     }
 
     /// <summary>Case-insensitive member lookup.</summary>
-    private static JsonElement? FindMember(JsonElement obj, string name)
+    private static JsonElement? FindMember(JsonElement element, string name)
     {
         // FindMember returns the first match ignoring case, so "status" and "Status" in one object
         // resolve to whichever comes first.
-        if (obj.ValueKind != JsonValueKind.Object)
+        if (element.ValueKind != JsonValueKind.Object)
             return null;
 
-        foreach (var prop in obj.EnumerateObject())
+        foreach (var prop in element.EnumerateObject())
         {
             if (string.Equals(prop.Name, name, StringComparison.OrdinalIgnoreCase))
                 return prop.Value;
@@ -227,9 +227,9 @@ public sealed class FederationRegisterClient
         return null;
     }
 
-    private static string ReadString(JsonElement obj, string name)
+    private static string ReadString(JsonElement element, string name)
     {
-        var value = FindMember(obj, name);
+        var value = FindMember(element, name);
         if (value is null)
             return string.Empty;
         // A member present with a non-string value, such as a numeric NodeId, reads as empty.
@@ -242,7 +242,7 @@ public sealed class FederationRegisterClient
     private static FederationRegisterResult Fail(string detail) => new()
     {
         Ok = false,
-        FailureCode = "FEDERATION_REGISTER_FAILED",
+        FailureCode = FederationErrorCodes.RegisterFailed,
         FailureDetail = detail,
     };
 
@@ -262,7 +262,6 @@ public sealed class FederationRegisterClient
             if (socket.LocalEndPoint is IPEndPoint ip)
                 return ip.Address.ToString();
         }
-        catch (SocketException) { }
         catch (Exception) { }
 
         return string.Empty;

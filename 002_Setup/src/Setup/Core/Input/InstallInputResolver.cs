@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Setup.Core.Services;
 using Setup.Platform.Services;                              // ServiceNameHelper.SanitizeWindowsServiceName
 
 namespace Setup.Core.Input;
@@ -148,7 +147,7 @@ public static class InstallInputResolver
             if (!askUser)
             {
                 errors.Add(new InstallInputError(
-                    "installDir", "INSTALL_DIR_NOT_WRITABLE", problem));
+                    "installDir", InstallInputErrorCodes.InstallDirNotWritable, problem));
                 return;
             }
         }
@@ -156,7 +155,7 @@ public static class InstallInputResolver
         // Only reachable when asking. The message names the last candidate tried, not the first
         // one.
         errors.Add(new InstallInputError(
-            "installDir", "INSTALL_DIR_NOT_WRITABLE",
+            "installDir", InstallInputErrorCodes.InstallDirNotWritable,
             $"Install directory '{candidate}' is not usable after {MaxPromptRounds} attempts."));
     }
 
@@ -369,7 +368,7 @@ public static class InstallInputResolver
                 (supplied.Length == 0 || string.Equals(supplied, DefaultInstanceName, StringComparison.OrdinalIgnoreCase)))
             {
                 errors.Add(new InstallInputError(
-                    "instanceName", "INSTANCE_NAME_REQUIRED",
+                    "instanceName", InstallInputErrorCodes.InstanceNameRequired,
                     "A secondary installation must be given its own instance name (--instance-name)."));
                 return;
             }
@@ -418,7 +417,7 @@ public static class InstallInputResolver
         }
 
         errors.Add(new InstallInputError(
-            "instanceName", "INSTANCE_NAME_REQUIRED",
+            "instanceName", InstallInputErrorCodes.InstanceNameRequired,
             $"Instance name was not supplied after {MaxPromptRounds} attempts."));
     }
 
@@ -437,7 +436,7 @@ public static class InstallInputResolver
         if (string.IsNullOrWhiteSpace(sanitized))
         {
             errors.Add(new InstallInputError(
-                "instanceName", "INSTANCE_NAME_INVALID",
+                "instanceName", InstallInputErrorCodes.InstanceNameInvalid,
                 $"Instance name '{chosen}' contains no ASCII letters or digits."));
             return;
         }
@@ -486,34 +485,34 @@ public static class InstallInputResolver
             if (supplied.Length == 0)
             {
                 errors.Add(new InstallInputError(
-                    "mainInstanceUrl", "MAIN_URL_REQUIRED",
+                    "mainInstanceUrl", InstallInputErrorCodes.MainUrlRequired,
                     "A secondary installation must be told the MAIN instance URL (--main-url)."));
                 return;
             }
 
             // A silent source gets one attempt. An invalid or unverified URL is recorded
             // immediately, with the probe's code when it gives one.
-            if (!TryNormalizeUrl(supplied, out var normalized0, out var reason0))
+            if (!TryNormalizeUrl(supplied, out var normalized, out var invalid))
             {
-                errors.Add(new InstallInputError("mainInstanceUrl", "MAIN_URL_INVALID", reason0!));
+                errors.Add(new InstallInputError("mainInstanceUrl", InstallInputErrorCodes.MainUrlInvalid, invalid!));
                 return;
             }
 
-            var outcome = probe.Probe(normalized0!);
+            var outcome = probe.Probe(normalized!);
             if (!outcome.Ok)
             {
                 errors.Add(new InstallInputError(
-                    "mainInstanceUrl", outcome.FailureCode ?? "MAIN_URL_UNREACHABLE",
-                    outcome.FailureDetail ?? $"MAIN instance {normalized0} could not be verified."));
+                    "mainInstanceUrl", outcome.FailureCode ?? InstallInputErrorCodes.MainUrlUnreachable,
+                    outcome.FailureDetail ?? $"MAIN instance {normalized} could not be verified."));
                 return;
             }
-            AcceptMainInstance(options, normalized0!, outcome, log);
+            AcceptMainInstance(options, normalized!, outcome, log);
             return;
         }
 
         // An empty turn is a re-prompt, not a default (there is none to take). Re-prompt until
         // a verified instance or the attempt budget is spent.
-        string reason = "MAIN_URL_UNREACHABLE", detail = $"MAIN instance URL was not verified after {MaxPromptRounds} attempts.";
+        string reason = InstallInputErrorCodes.MainUrlUnreachable, detail = $"MAIN instance URL was not verified after {MaxPromptRounds} attempts.";
         // reason and detail always hold the most recent round's failure, so the final error
         // explains why the last attempt failed.
         for (int round = 0; round < MaxPromptRounds; round++)
@@ -526,7 +525,7 @@ public static class InstallInputResolver
             if (candidate.Length == 0)
             {
                 log?.Report("[input] MAIN instance URL is required for a secondary installation.");
-                reason = "MAIN_URL_REQUIRED";
+                reason = InstallInputErrorCodes.MainUrlRequired;
                 detail = "A secondary installation must be told the MAIN instance URL.";
                 continue;
             }
@@ -536,7 +535,7 @@ public static class InstallInputResolver
                 log?.Report($"[input] {invalid}");
                 // The malformed value is offered again so it can be edited rather than retyped.
                 supplied = candidate;
-                reason = "MAIN_URL_INVALID";
+                reason = InstallInputErrorCodes.MainUrlInvalid;
                 detail = invalid!;
                 continue;
             }
@@ -548,7 +547,7 @@ public static class InstallInputResolver
                 return;
             }
 
-            reason = outcome.FailureCode ?? "MAIN_URL_UNREACHABLE";
+            reason = outcome.FailureCode ?? InstallInputErrorCodes.MainUrlUnreachable;
             detail = outcome.FailureDetail ?? $"MAIN instance {normalized} could not be verified.";
             log?.Report($"[input] {normalized} rejected [{reason}]: {detail}");
             // The normalised URL is offered next round, not the raw typed text.

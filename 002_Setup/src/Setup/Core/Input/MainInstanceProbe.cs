@@ -72,7 +72,7 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
     {
         // A whitespace URL fails here before any request is sent.
         if (string.IsNullOrWhiteSpace(url))
-            return Fail("MAIN_URL_INVALID", "No MAIN instance URL was supplied.");
+            return Fail(InstallInputErrorCodes.MainUrlInvalid, "No MAIN instance URL was supplied.");
 
         // 1. Native gate — the address that answers Federation.Identity speaks for itself.
         var outcome = AskIdentity(url);
@@ -85,11 +85,10 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
 
         // 2. Federation discovery — the URL may point near the instance; its WhoAmI answers
         //    with the service URL, which must then pass its own native gate.
-        bool discoveryAnswered = false;
         var discovery = AskWhoAmI(url);
         // Any HTTP response counts as answered, including an error status. This is what separates
         // "unreachable" from "wrong machine" below.
-        if (discovery.Answered) discoveryAnswered = true;
+        bool discoveryAnswered = discovery.Answered;
         // Discovery is only trusted when it claims the Lorsalin product and names a service URL.
         // Even then, that URL must pass the identity gate itself before it is accepted.
         if (discovery.Answered && discovery.IsLorsalin && !string.IsNullOrWhiteSpace(discovery.ServiceUrl))
@@ -99,7 +98,7 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
                 return Accept(outcome, discovery.ServiceUrl!);
             if (outcome.Kind == IdentityKind.Rejected)
                 return Fail(outcome.Code!, outcome.Detail!);
-            return Fail("MAIN_URL_NOT_LORSALIN",
+            return Fail(InstallInputErrorCodes.MainUrlNotLorsalin,
                 $"'{url}' reports its service URL as '{discovery.ServiceUrl}', but that address did not answer the " +
                 $"Federation.Identity gate ({outcome.Detail}).");
         }
@@ -107,11 +106,11 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
         // Distinguish "not HTTP at all" from "HTTP but not a Lorsalin instance": the former is
         // an unreachable MAIN, the latter is the wrong machine.
         if (outcome.Kind == IdentityKind.NoAnswer && !discoveryAnswered)
-            return Fail("MAIN_URL_UNREACHABLE", $"'{url}' did not answer ({outcome.Detail}).");
+            return Fail(InstallInputErrorCodes.MainUrlUnreachable, $"'{url}' did not answer ({outcome.Detail}).");
 
         // Reached when the gate answered without a readable identity, or when the gate gave no
         // answer but whoami did respond.
-        return Fail("MAIN_URL_NOT_LORSALIN",
+        return Fail(InstallInputErrorCodes.MainUrlNotLorsalin,
             $"'{url}' answered over HTTP but is not a Lorsalin instance: the Federation.Identity " +
             $"gate returned nothing and {WhoAmIPath} did not identify a Lorsalin host " +
             $"({outcome.Detail}).");
@@ -140,7 +139,7 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
         catch (Exception ex)
         {
             // DNS failure, refused connection, TLS fault, timeout — all "did not answer".
-            return new IdentityOutcome(IdentityKind.NoAnswer, null, null, detail: $"{ex.Message}");
+            return new IdentityOutcome(IdentityKind.NoAnswer, null, null, detail: ex.Message);
         }
 
         // The host responded but said nothing. That is NoGate, not NoAnswer, so discovery is still
@@ -180,13 +179,13 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
 
         // Product first, then role.
         if (!string.Equals(identity.Product, ExpectedProduct, StringComparison.OrdinalIgnoreCase))
-            return new IdentityOutcome(IdentityKind.Rejected, null, "MAIN_URL_NOT_LORSALIN",
+            return new IdentityOutcome(IdentityKind.Rejected, null, InstallInputErrorCodes.MainUrlNotLorsalin,
                 $"'{baseUrl}' identifies itself as product '{identity.Product}', not '{ExpectedProduct}'.");
 
         // Reached only after the product matched, so MAIN_URL_NOT_MAIN always refers to a
         // Lorsalin instance.
         if (!string.Equals(identity.Role, ExpectedRole, StringComparison.OrdinalIgnoreCase))
-            return new IdentityOutcome(IdentityKind.Rejected, null, "MAIN_URL_NOT_MAIN",
+            return new IdentityOutcome(IdentityKind.Rejected, null, InstallInputErrorCodes.MainUrlNotMain,
                 $"'{baseUrl}' is a Lorsalin instance but its role is '{identity.Role}', not '{ExpectedRole}'. " +
                 $"A secondary installation must point at the MAIN instance.");
 

@@ -126,21 +126,19 @@ public sealed class Downloader
                 continue;
             }
 
+            using (response)
             {
-                using (response)
-                {
-                    await WriteResponseBodyAsync(
-                        response,
-                        destinationPath,
-                        resumeFrom,
-                        expectedSize,
-                        expectedSha256Hex,
-                        fileName,
-                        ct).ConfigureAwait(false);
-                }
-
-                return;
+                await WriteResponseBodyAsync(
+                    response,
+                    destinationPath,
+                    resumeFrom,
+                    expectedSize,
+                    expectedSha256Hex,
+                    fileName,
+                    ct).ConfigureAwait(false);
             }
+
+            return;
         }
     }
 

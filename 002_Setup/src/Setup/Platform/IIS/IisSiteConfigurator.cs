@@ -17,7 +17,7 @@ public sealed class IisSiteConfigurator
         string AppPoolIdentityType,
         string? CertificateThumbprint);
 
-    private static string AppCmd => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "inetsrv", "appcmd.exe");
+    private static string AppCmd => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "inetsrv", "appcmd.exe");
 
     public void CreateOrUpdate(IisSiteSpec spec)
     {
