@@ -14,8 +14,8 @@ namespace Lorsalin.Tests;
 public sealed class InstallerEndToEndTests : IAsyncLifetime
 {
     private const string ServiceUser = "lrse2etest";
-    /// <summary>Where 002_Setup built the program: its own output folder, of the same configuration as this test's.</summary>
-    private static readonly string ProgramDir = Path.Combine(Repo, "002_Setup", Path.GetRelativePath(Path.Combine(Repo, "tests"), AppContext.BaseDirectory));
+    /// <summary>Where Setup built the program: its own output folder, of the same configuration as this test's.</summary>
+    private static readonly string ProgramDir = Path.Combine(Repo, "Setup", Path.GetRelativePath(Path.Combine(Repo, "tests"), AppContext.BaseDirectory));
     private readonly string _root = Directory.CreateTempSubdirectory("e2e-").FullName;
     private readonly string _instance = "e2e" + Guid.NewGuid().ToString("N")[..8];
     private StubServer _stub = null!;

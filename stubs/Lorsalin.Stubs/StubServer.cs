@@ -1,4 +1,4 @@
-// Stand-in for the three remotes the installer (002_Setup) talks to and that cannot be had here:
+// Stand-in for the three remotes the installer (Setup/) talks to and that cannot be had here:
 //  - the Store: framework releases (GET /api/framework/release?category=X), base-app catalog
 //    (GET /api/instance/baseapps), install grants (POST /api/instance/install, Bearer; answers 402
 //    unless a test granted the app in-process through Grant) and downloads (GET /download/{token},
