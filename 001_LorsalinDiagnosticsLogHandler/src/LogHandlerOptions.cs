@@ -84,10 +84,10 @@ public sealed class LogHandlerOptions
     {
         // An exact entry that fails to parse is skipped and falls through to the wildcard, then to
         // the global default, rather than failing.
-        if (category is not null && categories.TryGetValue(category, out var exact) && TryParseLevel(exact, out var ex))
-            return ex;
-        if (categories.TryGetValue("*", out var wildcard) && TryParseLevel(wildcard, out var wl))
-            return wl;
+        if (category is not null && categories.TryGetValue(category, out var exact) && TryParseLevel(exact, out var exactLevel))
+            return exactLevel;
+        if (categories.TryGetValue("*", out var wildcard) && TryParseLevel(wildcard, out var wildcardLevel))
+            return wildcardLevel;
         return globalMin;
     }
 

@@ -26,7 +26,7 @@ namespace Lorsalin.Diagnostics.LogHandler;
 /// <param name="BaselineCategories">
 /// <b>Category-level</b> fallback rules applied alongside
 /// <paramref name="BaselineMinLevel"/> — the same prefix shape as
-/// <see cref="LogHandlerOptions.MinLevels"/> (case-insensitive prefix on the
+/// <see cref="LogHandlerOptions.Categories"/> (case-insensitive prefix on the
 /// composite <c>Category</c> name, first match wins). The merge is a simple
 /// "least restrict wins": a category is admitted when EITHER this map OR the
 /// effective global floor passes. Authors who want category-targeted

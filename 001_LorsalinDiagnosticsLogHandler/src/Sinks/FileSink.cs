@@ -470,9 +470,9 @@ public sealed class FileSink : ILogSink
                     }
                     // The group holds the date or sentinel part of the name; a file dated today
                     // under another suffix is skipped too.
-                    string suffix = _ownedLogFileName.Match(f.Name).Groups[1].Value;
-                    if (string.Equals(suffix, today, StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(suffix, CurrentDateSentinel, StringComparison.OrdinalIgnoreCase))
+                    string datePart = _ownedLogFileName.Match(f.Name).Groups[1].Value;
+                    if (string.Equals(datePart, today, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(datePart, CurrentDateSentinel, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
